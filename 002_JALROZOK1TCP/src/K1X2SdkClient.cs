@@ -359,7 +359,7 @@ namespace JALROZO.K1TCP
         {
             // The SDK raises this after its own reconnect attempts are used up. Only then does
             // this class consider switching servers.
-            if (eventId == X2mbEventType.CLIENT_EVENTID_RECONNECT_FAil)
+            if (eventId == X2mbEventType.X2_EVENT_RECONNECT_OUT_OF_LIMIT)
             {
                 OnCurrentReConnectOutLimit();
             }
@@ -630,10 +630,10 @@ namespace JALROZO.K1TCP
 
                 // The config holds milliseconds and the SDK gets whole seconds. 2000 becomes "2",
                 // and 1500 becomes "1" because of integer division.
-                HandleClientToErrorInfo(() => client.X2mbSdkSetOption(X2mbClientOption.CLIENT_OPTION_HEART_BEAT, $"{ServerCfg.HeartbeatWaitTime / 1000}".ToLower()), $"K1X2SdkClient X2Sdk X2SdkSetOption[CLIENT_OPTION_HEART_BEAT]");
+                HandleClientToErrorInfo(() => client.X2mbSdkSetOption(X2mbClientOption.CLIENT_OPTION_HEART_BEAT_INTVAL, $"{ServerCfg.HeartbeatWaitTime / 1000}".ToLower()), $"K1X2SdkClient X2Sdk X2SdkSetOption[CLIENT_OPTION_HEART_BEAT]");
 
 
-                HandleClientToErrorInfo(() => client.X2mbSdkSetOption(X2mbClientOption.CLIENT_OPTION_RECONNECT_COUNT, $"{ServerCfg.MaxReConnTimes}".ToLower()), $"K1X2SdkClient X2Sdk X2SdkSetOption[CLIENT_OPTION_RECONNECT_COUNT]");
+                HandleClientToErrorInfo(() => client.X2mbSdkSetOption(X2mbClientOption.CLIENT_OPTION_RECONNECT_MAX_COUNT, $"{ServerCfg.MaxReConnTimes}".ToLower()), $"K1X2SdkClient X2Sdk X2SdkSetOption[CLIENT_OPTION_RECONNECT_COUNT]");
 
 
                 HandleClientToErrorInfo(() => client.X2mbSdkSetOption(X2mbClientOption.CLIENT_OPTION_RECONNECT_INTVAL, $"{ServerCfg.ReconnWaitTime}".ToLower()), $"K1X2SdkClient X2Sdk X2SdkSetOption[CLIENT_OPTION_RECONNECT_INTVAL]");
@@ -797,7 +797,7 @@ namespace JALROZO.K1TCP
 
         /// <summary>
         /// Only notifies listeners. Reconnecting and switching are driven by the SDK event
-        /// CLIENT_EVENTID_RECONNECT_FAil, not by this callback.
+        /// X2_EVENT_RECONNECT_OUT_OF_LIMIT, not by this callback.
         /// </summary>
         private void X2OnDisConnect()
         {
@@ -1523,7 +1523,7 @@ namespace JALROZO.K1TCP
         }
         protected override bool IsAvailable()
         {
-            return client != null && client.X2mbSdkGetConnectionStatus() == X2mbSdkConnectionStatus.CONNECTION_STATUS_NORMAL;
+            return client != null && client.X2mbSdkGetConnectionStatus() == X2mbSdkConnectionStatus.CONN_STATUS_ESTABLISHED;
         }
 
         #endregion

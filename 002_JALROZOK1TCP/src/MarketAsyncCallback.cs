@@ -1,5 +1,3 @@
-using X2MSDK.Impl;
-
 namespace JALROZO.K1TCP
 {
     /// <summary>
