@@ -201,9 +201,12 @@ namespace JALROZO.K1TCP
 
             int startIndex = -1;
 
-            for (int i = 0; i < list.Count; i++)
+            // i runs one past the last line: the end of the file closes the section just as the
+            // next header does.
+            for (int i = 0; i <= list.Count; i++)
             {
-                if (string.IsNullOrWhiteSpace(list[i]) || list[i].StartsWith(ignoreString))
+                bool isEnd = i == list.Count;
+                if (!isEnd && (string.IsNullOrWhiteSpace(list[i]) || list[i].StartsWith(ignoreString)))
                 {
                     continue;
                 }
@@ -211,7 +214,7 @@ namespace JALROZO.K1TCP
                 //section 还没找到
                 if (!IsSession)
                 {
-                    if (list[i].StartsWith(titleWord))
+                    if (!isEnd && list[i].StartsWith(titleWord))
                     {
                         IsSession = true;
 
@@ -223,14 +226,12 @@ namespace JALROZO.K1TCP
                 else
                 {
                     //section 已经找到
-                    if (list[i].StartsWith(endString))
+                    if (isEnd || list[i].StartsWith(endString))
                     {
-                        // Only when a later section header follows; the last section in the file
-                        // is never cleared or appended to, and ret stays false.
                         if (string.IsNullOrWhiteSpace(key))//清空section
                         {
                             // E.g. header at 3 and next section at 7 removes lines 4–6, including
-                            // comments and blanks.
+                            // comments and blanks; in the last section every line to the end goes.
                             int removeCount = i - (startIndex + 1);
                             if (removeCount > 0)
                             {
@@ -240,7 +241,7 @@ namespace JALROZO.K1TCP
                         else//添加section下面对应的行
                         {
                             // A new key is inserted just before the next section header, after any
-                            // blank lines.
+                            // blank lines, or at the end of the file.
                             list.Insert(i, line + value);
                         }
                         ret = true;
