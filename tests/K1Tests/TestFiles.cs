@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+// Clients share static state (sequence counters, reconnect limits, the logger), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace K1Tests
+{
+    internal static class TestFiles
+    {
+        internal const int Wait = 15000;
+
+        /// <summary>Writes an INI beside the assemblies, where the clients look for theirs.</summary>
+        internal static string WriteIni(string name, string content)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+            File.WriteAllText(path, content.Replace("\r\n", "\n"));
+            return path;
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        internal static int ClosedPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        internal static void AssertSet(WaitHandle handle, string what)
+        {
+            Assert.True(handle.WaitOne(Wait), what);
+        }
+    }
+}
