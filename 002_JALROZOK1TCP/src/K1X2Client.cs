@@ -36,19 +36,12 @@ namespace JALROZO.K1TCP
 
         public event DOnSubGateway OnSubGateway;
 
+        /// <summary>
+        /// Reads K1TCP.ini from the application base directory, as K1MarketClient() does.
+        /// </summary>
         public K1X2Client() :
-            base()
+            this(K1TCPHelper.GetConfig("SERVER"))
         {
-            this.OnConnect += OnConnectHandle;
-            this.OnDisconnect += OnDisconnectHandle;
-            this.OnIncomingPacket += OnIncomingPacketHandle;
-            this.OnError += OnErrorHandle;
-            SetTcpClientName("K1X2");
-            // A background thread, so it does not keep the process alive. It loops for the whole
-            // life of the process.
-            var thdHandling = new System.Threading.Thread(HandlingMsg);
-            thdHandling.IsBackground = true;
-            thdHandling.Start();
         }
 
         private string serverConfigFullPath;
@@ -75,6 +68,8 @@ namespace JALROZO.K1TCP
             this.OnError += OnErrorHandle;
             SetTcpClientName("K1X2");
             this.ServerCfg = serverConfig;
+            // A background thread, so it does not keep the process alive. It loops for the whole
+            // life of the process.
             var thdHandling = new System.Threading.Thread(HandlingMsg);
             thdHandling.IsBackground = true;
             thdHandling.Start();
