@@ -246,10 +246,29 @@ static int get_int(const unsigned char *p)
     return (int)((unsigned)p[0] << 24 | (unsigned)p[1] << 16 | (unsigned)p[2] << 8 | p[3]);
 }
 
+/* Mono's garbage collector stops threads with signals, so calls see EINTR and are made again. */
+static int poll_again(struct pollfd *fds, nfds_t count, int timeout_ms)
+{
+    int rc;
+    while ((rc = poll(fds, count, timeout_ms)) < 0 && errno == EINTR) {
+    }
+    return rc;
+}
+
+static ssize_t recv_again(int fd, void *buffer, size_t length)
+{
+    ssize_t n;
+    while ((n = recv(fd, buffer, length, 0)) < 0 && errno == EINTR) {
+    }
+    return n;
+}
+
 static int send_all(int fd, const unsigned char *data, size_t length)
 {
     while (length > 0) {
         ssize_t n = send(fd, data, length, MSG_NOSIGNAL);
+        if (n < 0 && errno == EINTR)
+            continue;
         if (n <= 0)
             return -1;
         data += n;
@@ -301,7 +320,7 @@ static int tcp_connect(const char *host, int port, int timeout_ms)
         struct pollfd p = {fd, POLLOUT, 0};
         int err = 0;
         socklen_t len = sizeof err;
-        rc = poll(&p, 1, timeout_ms) == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &len) == 0 && err == 0 ? 0 : -1;
+        rc = poll_again(&p, 1, timeout_ms) == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &len) == 0 && err == 0 ? 0 : -1;
     }
     if (rc != 0) {
         close(fd);
@@ -574,7 +593,7 @@ static void *worker_main(void *arg)
                 capacity = capacity * 2 + 65536;
                 buffer = realloc(buffer, capacity);
             }
-            ssize_t n = recv(fd, buffer + used, capacity - used, 0);
+            ssize_t n = recv_again(fd, buffer + used, capacity - used);
             if (n <= 0) {
                 link_lost(c, generation);
                 goto release;
@@ -978,7 +997,7 @@ API int X2mbSdkPingRealBackend(const char *ip, int port, int *latency)
     int rc = send_heartbeat(fd) == 0 ? 0 : ERR_SEND_FAILED;
     while (rc == 0 && got < HEAD_LEN) {
         struct pollfd p = {fd, POLLIN, 0};
-        ssize_t n = poll(&p, 1, CONNECT_TIMEOUT_MS) == 1 ? recv(fd, reply + got, HEAD_LEN - got, 0) : 0;
+        ssize_t n = poll_again(&p, 1, CONNECT_TIMEOUT_MS) == 1 ? recv_again(fd, reply + got, HEAD_LEN - got) : 0;
         if (n <= 0)
             rc = ERR_TIMEOUT;
         else
