@@ -3,8 +3,9 @@
 # names, runs the example and stops the stand-in afterwards.
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build -nologo -v q -clp:ErrorsOnly\;NoSummary ../stubs/gateway/Gateway.csproj
-dotnet build -nologo -v q -clp:ErrorsOnly\;NoSummary Example.csproj
+for project in ../stubs/gateway/Gateway.csproj Example.csproj; do
+  out=$(dotnet build -nologo -v q "$project" 2>&1) || { echo "$out"; exit 1; }
+done
 port=$(sed -n 's/^Port1=//p' K1TCP.ini | head -n 1)
 mono ../stubs/gateway/bin/Debug/net48/Gateway.exe "$port" &
 gateway=$!
