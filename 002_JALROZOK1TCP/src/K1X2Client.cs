@@ -60,8 +60,8 @@ namespace JALROZO.K1TCP
             this.minHandlingWaitTime = serverConfig.MinWaitTime;
             //异步请求超时时间，毫秒
             this.AsyncReqTimeout = serverConfig.AsyncTimeout;
-            //重连机制，如果断线后，多长时间进行重连，毫秒
-            this.ReqTimeout = serverConfig.ReconnWaitTime;
+            //同步请求超时时间，毫秒
+            this.ReqTimeout = serverConfig.SyncTimeout;
             this.OnConnect += OnConnectHandle;
             this.OnDisconnect += OnDisconnectHandle;
             this.OnIncomingPacket += OnIncomingPacketHandle;
