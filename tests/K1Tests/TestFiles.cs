@@ -18,7 +18,7 @@ namespace K1Tests
         internal static string WriteIni(string name, string content)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            File.WriteAllText(path, content.Replace("\r\n", "\n"));
+            File.WriteAllText(path, content);
             return path;
         }
 
