@@ -399,7 +399,10 @@ static void establish(client_t *c, int fd)
     address_text(fd, 1, c->peer_addr, sizeof c->peer_addr);
 }
 
-/* Called with the lock held: takes the live connection down. Returns the socket to close or -1. */
+/*
+ * Called with the lock held: takes the live connection down. Returns the socket for the caller to
+ * close, or -1 when there is none or the worker is reading it (the worker closes it then).
+ */
 static int take_down(client_t *c)
 {
     int fd = c->fd;
@@ -409,7 +412,7 @@ static int take_down(client_t *c)
     c->local_addr[0] = c->peer_addr[0] = 0;
     if (fd >= 0)
         shutdown(fd, SHUT_RDWR);
-    return fd;
+    return fd == c->worker_fd ? -1 : fd;
 }
 
 static void start_reconnecting(client_t *c)
@@ -675,10 +678,9 @@ API void X2mbSdkDestroyClient(void *client)
     c->stop = 1;
     c->reconnecting = 0;
     int fd = take_down(c);
-    int holding = fd >= 0 && c->worker_fd == fd;
     int on_worker = c->worker_started && pthread_equal(c->worker, pthread_self());
     pthread_mutex_unlock(&c->lock);
-    if (fd >= 0 && !holding)
+    if (fd >= 0)
         close(fd);
     if (c->worker_started) {
         wake_worker(c);
@@ -688,7 +690,7 @@ API void X2mbSdkDestroyClient(void *client)
             pthread_detach(c->worker);
             return;
         }
-        pthread_join(c->worker, NULL); /* a socket it was reading, it closed as it let go */
+        pthread_join(c->worker, NULL);
     }
     while (c->pending) {
         message_t *next = c->pending->next;
@@ -869,11 +871,10 @@ API void X2mbSdkDisConnect(void *client)
     int was_connected = c->status == STATUS_ESTABLISHED;
     c->reconnecting = 0;
     int fd = take_down(c);
-    int holding = fd >= 0 && c->worker_fd == fd;
     callbacks_t cb = c->cb;
     pthread_mutex_unlock(&c->lock);
-    if (fd >= 0 && !holding)
-        close(fd); /* otherwise the worker closes the socket it is reading */
+    if (fd >= 0)
+        close(fd);
     if (was_connected && cb.on_disconnect)
         cb.on_disconnect(cb.user_data);
 }
