@@ -43,6 +43,7 @@ enum {
 #define ERR_SEND_FAILED -7
 
 #define HEAD_LEN 16
+static const unsigned char PREFIX[4] = {0xFD, 0xD7, 0xFD, 0xFD};
 #define CONNECT_TIMEOUT_MS 3000
 
 typedef struct {
@@ -280,8 +281,7 @@ static int send_all(int fd, const unsigned char *data, size_t length)
 static int send_frame(int fd, int protocol, int flag, int sequence, const unsigned char *body, int length)
 {
     unsigned char *frame = malloc(HEAD_LEN + length);
-    static const unsigned char prefix[4] = {0xFD, 0xD7, 0xFD, 0xFD};
-    memcpy(frame, prefix, 4);
+    memcpy(frame, PREFIX, 4);
     frame[4] = (unsigned char)protocol; frame[5] = (unsigned char)flag; frame[6] = 0; frame[7] = 0;
     put_int(frame + 8, sequence);
     put_int(frame + 12, length);
@@ -604,8 +604,7 @@ static void *worker_main(void *arg)
             used += n;
             size_t start = 0;
             while (used - start >= HEAD_LEN) {
-                static const unsigned char prefix[4] = {0xFD, 0xD7, 0xFD, 0xFD};
-                if (memcmp(buffer + start, prefix, 4) != 0) {
+                if (memcmp(buffer + start, PREFIX, 4) != 0) {
                     start++;
                     continue;
                 }
