@@ -67,12 +67,9 @@ namespace K1Gateway
                     new Thread(() => ReceiveLoop(socket)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
             {
-                // The listener was stopped.
-            }
-            catch (ObjectDisposedException)
-            {
+                // The listener was stopped; Mono throws InvalidOperationException for an accept after Stop.
             }
         }
 
