@@ -320,7 +320,12 @@ static int tcp_connect(const char *host, int port, int timeout_ms)
         struct pollfd p = {fd, POLLOUT, 0};
         int err = 0;
         socklen_t len = sizeof err;
-        rc = poll_again(&p, 1, timeout_ms) == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &len) == 0 && err == 0 ? 0 : -1;
+        int ready = poll_again(&p, 1, timeout_ms);
+        rc = ready == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &len) == 0 && err == 0 ? 0 : -1;
+        if (err != 0)
+            errno = err;
+        else if (ready == 0)
+            errno = ETIMEDOUT;
     }
     if (rc != 0) {
         close(fd);
