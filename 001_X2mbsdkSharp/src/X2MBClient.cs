@@ -128,9 +128,9 @@ namespace X2mbsdkSharp
       OnX2mbDiscardPackets onDiscardPackets = this.OnDiscardPackets;
       if (onDiscardPackets == null)
         return;
-      // Enumeration is deferred, so the native array is read while the handler enumerates, not
-      // before it is called.
-      onDiscardPackets((IEnumerable<X2Message>) this.IntPtrToX2MessageArray(packetIdArray, (int) arraySize));
+      // The native array is valid only during this callback, so it is read into a list before the
+      // handler is called.
+      onDiscardPackets((IEnumerable<X2Message>) new List<X2Message>(this.IntPtrToX2MessageArray(packetIdArray, (int) arraySize)));
     }
 
     /// <summary>
@@ -176,17 +176,17 @@ namespace X2mbsdkSharp
 
     public int X2mbSdkPing(string ip, int port, ref int latency)
     {
-      // The ping calls do not use the client handle. A missing client still returns 0 without
-      // pinging.
+      // The ping calls do not use the client handle, but a missing client returns the creation
+      // error code without pinging, as the other calls do.
       if (this.clientPtr == IntPtr.Zero)
-        return 0;
+        return -10000000;
       return NativeMethods.X2mbSdkPing(ip, port, ref latency);
     }
 
     public int X2mbSdkPingRealBackend(string ip, int port, ref int latency)
     {
       if (this.clientPtr == IntPtr.Zero)
-        return 0;
+        return -10000000;
       return NativeMethods.X2mbSdkPingRealBackend(ip, port, ref latency);
     }
 
