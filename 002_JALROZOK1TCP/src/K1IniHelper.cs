@@ -41,7 +41,7 @@ namespace JALROZO.K1TCP
         /// <returns></returns> 
         public static int DeleteSection(string section, string filePath)
         {
-            // A null key clears the section body but keeps the [section] line.
+            // A null key removes the [section] line together with its body.
             return Write(section, null, null, filePath);
         }
 
@@ -174,9 +174,8 @@ namespace JALROZO.K1TCP
 
                         if (list[i].StartsWith(line))
                         {
-                            // Replace removes every occurrence of "key=" in the line, not only the
-                            // leading one.
-                            value = list[i].Replace(line, string.Empty);
+                            // Only the leading "key=" is cut off; the rest of the line is the value.
+                            value = list[i].Substring(line.Length);
                             ret = true;
                             break;
                         }
@@ -195,8 +194,6 @@ namespace JALROZO.K1TCP
             string line = string.Empty;
 
 
-            // Throws KeyNotFoundException when ReadFile did not cache the file, e.g. for an empty
-            // file.
             var list = fileDict[filePath].Content;
 
             int startIndex = -1;
@@ -222,6 +219,14 @@ namespace JALROZO.K1TCP
 
                         startIndex = i;
                     }
+                    else if (isEnd && !string.IsNullOrWhiteSpace(key) && !string.IsNullOrWhiteSpace(value))
+                    {
+                        // A section that is not in the file yet is added at its end, with the key.
+                        list.Add(titleWord);
+                        list.Add(key + matchString + value);
+                        ret = true;
+                        break;
+                    }
                 }
                 else
                 {
@@ -230,18 +235,15 @@ namespace JALROZO.K1TCP
                     {
                         if (string.IsNullOrWhiteSpace(key))//清空section
                         {
-                            // E.g. header at 3 and next section at 7 removes lines 4–6, including
-                            // comments and blanks; in the last section every line to the end goes.
-                            int removeCount = i - (startIndex + 1);
-                            if (removeCount > 0)
-                            {
-                                list.RemoveRange(startIndex + 1, removeCount);
-                            }
+                            // E.g. header at 3 and next section at 7 removes lines 3–6, the header
+                            // with comments and blanks; in the last section every line to the end goes.
+                            list.RemoveRange(startIndex, i - startIndex);
                         }
-                        else//添加section下面对应的行
+                        else if (!string.IsNullOrWhiteSpace(value))//添加section下面对应的行
                         {
                             // A new key is inserted just before the next section header, after any
-                            // blank lines, or at the end of the file.
+                            // blank lines, or at the end of the file. An empty value (a delete) of a
+                            // key that is not there adds nothing.
                             list.Insert(i, line + value);
                         }
                         ret = true;
@@ -292,36 +294,30 @@ namespace JALROZO.K1TCP
             //读取成功的话，证明是可以使用的
             string fileContent;
             var encoding = GetTextFileEncodingType(filePath, out fileContent);
-            // An empty or whitespace file is not cached, so every Read of it returns the default.
-            if (!string.IsNullOrWhiteSpace(fileContent))
+            // An empty file is cached too, as one blank line, so that Write can add to it.
+            INIFileInfo fs = new INIFileInfo();
+
+            // Tries the platform newline first, then "\n"; the separator found is reused when
+            // writing back. A file of a single line keeps that one line.
+            var splitList = fileContent.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).ToList();
+            if (splitList.Count == 1)
             {
-                INIFileInfo fs = new INIFileInfo();
+                //换个换行符试试
+                splitList = fileContent.Split(new string[] { "\n" }, StringSplitOptions.None).ToList();
+                fs.NewLine = "\n";
+            }
 
-                // Tries the platform newline first, then "\n"; the separator found is reused when
-                // writing back.
-                var splitList = fileContent.Split(new string[] { Environment.NewLine }, StringSplitOptions.None).ToList();
-                if (splitList.Count == 1)
-                {
-                    //换个换行符试试
-                    splitList = fileContent.Split(new string[] { "\n" }, StringSplitOptions.None).ToList();
-                    fs.NewLine = "\n";
-                }
-                // A file of a single line is treated as a load failure.
-                if (splitList.Count == 1)
-                    //还是1 证明文件打开存在问题 （load失败）
-                    throw new FileLoadException($"{filePath}文件加载异常");
-
-                for (int i = 0; i < splitList.Count; i++)
-                {
-                    //去除所有空格
-                    splitList[i] = splitList[i].Replace(" ", "");
-                }
-                if (splitList.Any())
-                {
-                    fs.Content = splitList;
-                    fs.EncodingInfo = encoding;
-                    fileDict.Add(filePath, fs);
-                }
+            for (int i = 0; i < splitList.Count; i++)
+            {
+                //去除行首尾和等号两侧的空格，值和节点名称中的空格保留
+                int eq = splitList[i].IndexOf(matchString);
+                splitList[i] = eq < 0 ? splitList[i].Trim(' ') : splitList[i].Substring(0, eq).Trim(' ') + matchString + splitList[i].Substring(eq + 1).Trim(' ');
+            }
+            if (splitList.Any())
+            {
+                fs.Content = splitList;
+                fs.EncodingInfo = encoding;
+                fileDict.Add(filePath, fs);
             }
         }
 
@@ -354,14 +350,14 @@ namespace JALROZO.K1TCP
 
                     //通过判断字节序确定BigEndianUnicode
                     //UTF-16BE(FE FF)
-                    else if (buffer.Length >= 3 && buffer[0] == 0xfe && buffer[1] == 0xff && buffer[2] == 0x00)
+                    else if (buffer.Length >= 2 && buffer[0] == 0xfe && buffer[1] == 0xff)
                     {
                         encoding = Encoding.BigEndianUnicode;
                     }
 
                     //通过判断BOM或字节序确定Unicode
                     //UTF-16LE(FF FE)
-                    else if (buffer.Length >= 3 && buffer[0] == 0xff && buffer[1] == 0xfe && buffer[2] == 0x41)
+                    else if (buffer.Length >= 2 && buffer[0] == 0xff && buffer[1] == 0xfe)
                     {
                         encoding = Encoding.Unicode;
                     }
@@ -410,11 +406,10 @@ namespace JALROZO.K1TCP
                 }
             }
 
-            // A file ending mid-sequence throws instead of returning false, so Read fails for such
-            // files.
+            // A file ending mid-sequence is not UTF-8, so the default encoding is used for it.
             if (charByteCounter > 1)
             {
-                throw new InvalidDataException("格式不合法");
+                return false;
             }
             return true;
         }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using JALROZO.K1TCP;
 using Xunit;
 
@@ -27,8 +28,8 @@ namespace K1Tests
             Assert.Equal(0, K1IniHelper.Write("SYSTEM", "LastNum", "2", path));
             Assert.Equal(0, K1IniHelper.Write("SERVER", "Port1", "9100", path));
             Assert.Equal(0, K1IniHelper.DeleteKey("SYSTEM", "Strategy", path));
-            Assert.Equal(1, K1IniHelper.Write("MISSING", "Key", "v", path));
-            Assert.Equal("[SYSTEM]\n#Port=comment\nLastNum=2\n[SERVER]\nServerNum=1\nIP1=127.0.0.1\nPort1=9100\n", File.ReadAllText(path));
+            Assert.Equal(0, K1IniHelper.Write("MISSING", "Key", "v", path));
+            Assert.Equal("[SYSTEM]\n#Port=comment\nLastNum=2\n[SERVER]\nServerNum=1\nIP1=127.0.0.1\nPort1=9100\n\n[MISSING]\nKey=v", File.ReadAllText(path));
         }
 
         [Fact]
@@ -41,13 +42,25 @@ namespace K1Tests
         }
 
         [Fact]
-        public void DeleteSectionEmptiesAMiddleAndTheLastSection()
+        public void DeleteSectionRemovesAMiddleAndTheLastSection()
         {
             string path = TestFiles.WriteIni("ini-delete.ini", Content);
             Assert.Equal(0, K1IniHelper.DeleteSection("SYSTEM", path));
             Assert.Equal(0, K1IniHelper.DeleteSection("SERVER", path));
-            Assert.Equal("[SYSTEM]\n[SERVER]", File.ReadAllText(path));
+            Assert.Equal("", File.ReadAllText(path));
             Assert.Equal("none", K1IniHelper.Read("SERVER", "IP1", "none", path));
+        }
+
+        [Fact]
+        public void SpacesInValuesAndSectionNamesAndUtf16FilesAreRead()
+        {
+            string path = TestFiles.WriteIni("ini-spaces.ini", "[MY SERVER]\nServerName1 = Main Server\n");
+            Assert.Equal("Main Server", K1IniHelper.Read("MY SERVER", "ServerName1", "", path));
+            Assert.Equal(0, K1IniHelper.Write("MY SERVER", "IP1", "127.0.0.1", path));
+            Assert.StartsWith("[MY SERVER]\nServerName1=Main Server\n", File.ReadAllText(path));
+
+            string utf16 = TestFiles.WriteIni("ini-utf16.ini", "[SYSTEM]\nStrategy=2\n", Encoding.Unicode);
+            Assert.Equal("2", K1IniHelper.Read("SYSTEM", "Strategy", "0", utf16));
         }
     }
 }

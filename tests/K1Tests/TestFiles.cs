@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -14,11 +15,11 @@ namespace K1Tests
     {
         internal const int Wait = 15000;
 
-        /// <summary>Writes an INI beside the assemblies, where the clients look for theirs.</summary>
-        internal static string WriteIni(string name, string content)
+        /// <summary>Writes an INI beside the assemblies, where the clients look for theirs (UTF-8 unless given).</summary>
+        internal static string WriteIni(string name, string content, Encoding encoding = null)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            File.WriteAllText(path, content);
+            File.WriteAllText(path, content, encoding ?? new UTF8Encoding(false));
             return path;
         }
 
