@@ -17,12 +17,14 @@ namespace JALROZO.K1TCP
         /// </summary>
         private static int _sequence;
         /// <summary>
-        /// Lazy singleton without a lock; concurrent first calls can each create a client.
+        /// Lazy singleton, created under instanceLock so that concurrent first calls share one client.
         /// </summary>
         private static K1MarketClient instance = null;
+        private static readonly object instanceLock = new object();
         private X2mbsdkSharp.X2MBClient client;
         /// <summary>
-        /// Maps sequence to (request, callback, state); entries are never removed in the code here.
+        /// Maps sequence to (request, callback, state). Callback entries stay, as further data may
+        /// come with their sequence; a sync request removes its own entry once it returns.
         /// </summary>
         private readonly Hashtable requestInvokeMap = new Hashtable();
 
@@ -43,6 +45,8 @@ namespace JALROZO.K1TCP
             AsyncReqTimeout = ServerCfg.AsyncTimeout;
             ReqTimeout = ServerCfg.SyncTimeout;
 
+            // Used by Ping when StartClient selects the optimal host.
+            client = new X2MBClient();
 
         }
 
@@ -64,7 +68,7 @@ namespace JALROZO.K1TCP
             AsyncReqTimeout = ServerCfg.AsyncTimeout;
             ReqTimeout = ServerCfg.SyncTimeout;
 
-            // This X2MBClient is used by Ping; the parameterless constructor never creates it.
+            // This X2MBClient is used by Ping.
             client = new X2MBClient();
         }
 
@@ -138,11 +142,14 @@ namespace JALROZO.K1TCP
 
         public static K1MarketClient GetInstance()
         {
-            if (instance == null)
+            lock (instanceLock)
             {
-                instance = new K1MarketClient();
+                if (instance == null)
+                {
+                    instance = new K1MarketClient();
+                }
+                return instance;
             }
-            return instance;
         }
 
         public void StartClient()
@@ -215,23 +222,30 @@ namespace JALROZO.K1TCP
             req.Sequence = newseq;
 
             ManualResetEvent waitEvent = new ManualResetEvent(false);
-            // Added without lockRequestInvokeMap, unlike the callback overload.
-            requestInvokeMap.Add(newseq, new Tuple<K1MarketRequest, MarketAsyncCallback, object>(req, (res, req1, obj1) =>
+            lock (lockRequestInvokeMap)
             {
-                objResponse = res;
-                waitEvent.Set();
-            }, null));
+                requestInvokeMap.Add(newseq, new Tuple<K1MarketRequest, MarketAsyncCallback, object>(req, (res, req1, obj1) =>
+                {
+                    objResponse = res;
+                    waitEvent.Set();
+                }, null));
+            }
 
 
             K1BaseMsg packet = K1MarketRequest.RequestToK1BaseMsg(req);
             Send(packet);
 
-            // On timeout the error is reported and null is returned; a late reply still runs the
-            // callback.
+            // On timeout the error is reported and null is returned. Either way the entry is then
+            // removed, so a late reply is ignored, and the wait handle is released.
             if (waitEvent.WaitOne(ReqTimeout) == false)
             {//等待应答 s超时
                 HandleError($"K1TCP.K1MarketClient.MarketRequestSync 同步请求应答超时(超时时间:{ReqTimeout}毫秒)");
             }
+            lock (lockRequestInvokeMap)
+            {
+                requestInvokeMap.Remove(newseq);
+            }
+            waitEvent.Dispose();
 
             return objResponse;
         }

@@ -88,7 +88,7 @@ namespace JALROZO.K1TCP
         public static int MaxReConnTimes { get; set; } = 1000;
 
         private static int reConnTimes = 0;
-        private static int reSingleConnTimes = 0;
+        private int reSingleConnTimes = 0;
 
         public Socket Socket { get; private set; }
 
@@ -203,16 +203,23 @@ namespace JALROZO.K1TCP
             try
             {
                 byte[] p = K1Codec.Encode(packet);
-                if (Socket == null)
+                // Read once: the heartbeat or receive thread may close and clear Socket meanwhile.
+                var socket = Socket;
+                if (socket == null)
                 {
                     return false;
                 }
-                Socket.Send(p);
+                socket.Send(p);
                 return true;
             }
             catch (SocketException ex)
             {
                 this.RaiseK1Exception(ex);
+                this.HandleError(ex);
+                return false;
+            }
+            catch (ObjectDisposedException ex)
+            {
                 this.HandleError(ex);
                 return false;
             }
@@ -232,10 +239,10 @@ namespace JALROZO.K1TCP
             }
             // Expiry is absolute from now, and the expired callback resolves the task with null.
             // Example: timeout 10000 gives a null result about 10 s later if no reply with a
-            // matching sequence arrives.
+            // matching sequence arrives; timeout 0 never expires.
             var cacheItem = new CacheItemPolicy
             {
-                AbsoluteExpiration = DateTime.Now.AddMilliseconds(timeout),
+                AbsoluteExpiration = timeout == 0 ? ObjectCache.InfiniteAbsoluteExpiration : DateTime.Now.AddMilliseconds(timeout),
                 RemovedCallback = CacheRemovedCallback
             };
             var tcs = new TaskCompletionSource<K1BaseMsg>();
@@ -287,6 +294,14 @@ namespace JALROZO.K1TCP
             if (string.IsNullOrWhiteSpace(ConnInfo))
             {
                 this.HandleError($"connect info is null!!!");
+                return;
+            }
+
+            // A started client (K1MarketClient() starts in its constructor) only connects again: a
+            // second receive thread and dispatcher would split the stream and the batches.
+            if (dataExecutor.IsRunning)
+            {
+                this.ReConnect(this.serverName);
                 return;
             }
 
@@ -386,8 +401,8 @@ namespace JALROZO.K1TCP
                 }
                 else
                 {
-                    // reSingleConnTimes is static, so failures are counted across all client
-                    // instances in the process, and the limit MaxReConnTimes is static as well.
+                    // Failures are counted per client instance; the limit MaxReConnTimes is static
+                    // and shared.
                     reSingleConnTimes++;
                     if (this.OutOfSingleLimit)
                     {
@@ -432,9 +447,9 @@ namespace JALROZO.K1TCP
 
             // OnConnect fires only on the transition from not connected, so repeated successful
             // reconnects without a disconnect in between do not raise it again.
-            if (this.OnConnect != null && !this.IsConnected)
+            if (!this.IsConnected)
             {
-                this.OnConnect(this);
+                this.OnConnect?.Invoke(this);
                 this.IsConnected = true;
             }
 
@@ -523,6 +538,9 @@ namespace JALROZO.K1TCP
             bool b = false;
             try
             {
+                // Closes the socket of an earlier failed attempt, e.g. of the previous host that
+                // SwitchConnect tried.
+                this.ForceClose();
                 this.Socket = this.CreateConnect();
                 // A TCP connect alone does not count as success; the server must also answer a
                 // heartbeat, otherwise the socket stays assigned but false is returned.
@@ -585,13 +603,14 @@ namespace JALROZO.K1TCP
                         {
                             // A read of zero bytes is counted; only the fourth consecutive one
                             // triggers a reconnect, and the counter restarts at 0 after it, so a
-                            // single empty read does not drop the connection.
+                            // single empty read does not drop the connection. The reconnect runs
+                            // on another thread, as this one must go on reading to receive the
+                            // heartbeat reply that the reconnect waits for.
                             this._receiveErrNum++;
                             if (this._receiveErrNum > 3)
                             {
                                 this._receiveErrNum = 0;
-                                this.ReConnect(this.serverName);
-                                Thread.Sleep(this.ServerCfg.ReconnWaitTime);
+                                Task.Run(() => this.ReConnect(this.serverName));
                             }
                             continue;
                         }
@@ -865,9 +884,9 @@ namespace JALROZO.K1TCP
 
                 // OnDisconnect fires only while IsConnected is true, keeping it paired with
                 // OnConnect.
-                if (this.OnDisconnect != null && IsConnected)
+                if (IsConnected)
                 {
-                    this.OnDisconnect(this);
+                    this.OnDisconnect?.Invoke(this);
                     this.IsConnected = false;
                 }
 
@@ -1048,9 +1067,12 @@ namespace JALROZO.K1TCP
 
         protected void RaiseOnReConnectOutOfLimit()
         {
-            // BeginInvoke runs the handler on another thread so subscribers cannot block the
-            // reconnect path, but it works only with a single subscriber.
-            this.OnReConnectOutOfLimit?.BeginInvoke(null, null);
+            // BeginInvoke runs each handler on another thread so subscribers cannot block the
+            // reconnect path; it takes one target at a time.
+            foreach (var handler in this.OnReConnectOutOfLimit?.GetInvocationList() ?? new Delegate[0])
+            {
+                ((OnReConnectOutOfLimit)handler).BeginInvoke(null, null);
+            }
             this.IsReConnectOutOfLimit = true;
         }
 

@@ -19,6 +19,7 @@ namespace JALROZO.K1TCP
         private static int _sequence;
 
         private static K1X2Client instance = null;
+        private static readonly object instanceLock = new object();
 
         private readonly Hashtable requestInvokeMap = new Hashtable();
         private object lockRequestInvokeMap = new object();
@@ -117,8 +118,17 @@ namespace JALROZO.K1TCP
                 // matching list item is flagged IsDefault.
                 result.HostNum = int.Parse(K1IniHelper.Read(serverName, "ServerNum", "1", serverConfigFullPath));
                 result.LastNum = int.Parse(K1IniHelper.Read(serverName, "LastNum", "1", serverConfigFullPath));
-                result.Ip = K1IniHelper.Read(serverName, string.Format("IP{0}", result.LastNum), null, serverConfigFullPath);
-                result.Port = int.Parse(K1IniHelper.Read(serverName, string.Format("Port{0}", result.LastNum), null, serverConfigFullPath));
+                // A missing IP or Port for LastNum is only logged, so the rest of the file is still
+                // read.
+                try
+                {
+                    result.Ip = K1IniHelper.Read(serverName, string.Format("IP{0}", result.LastNum), null, serverConfigFullPath);
+                    result.Port = int.Parse(K1IniHelper.Read(serverName, string.Format("Port{0}", result.LastNum), null, serverConfigFullPath));
+                }
+                catch (Exception ex)
+                {
+                    HandleError(ex);
+                }
                 result.AsyncTimeout = int.Parse(K1IniHelper.Read(SYSTEMSECTION, "AsyncTimeout", "30000", serverConfigFullPath));
                 result.SyncTimeout = int.Parse(K1IniHelper.Read(SYSTEMSECTION, "SyncTimeout", "30000", serverConfigFullPath));
                 result.BatchCount = int.Parse(K1IniHelper.Read(SYSTEMSECTION, "BatchCount", "5000", serverConfigFullPath));
@@ -165,12 +175,15 @@ namespace JALROZO.K1TCP
 
         public static K1X2Client GetInstance()
         {
-            if (instance == null)
+            lock (instanceLock)
             {
-                instance = new K1X2Client();
-            }
+                if (instance == null)
+                {
+                    instance = new K1X2Client();
+                }
 
-            return instance;
+                return instance;
+            }
         }
 
         public void StartClient()
@@ -220,11 +233,17 @@ namespace JALROZO.K1TCP
             data.Sequence = seq;
             Send(data);
 
-            // On timeout the error is reported and null is returned.
+            // On timeout the error is reported and null is returned. Either way the entry is then
+            // removed, so a late reply is ignored, and the wait handle is released.
             if (!waitEvent.WaitOne(ReqTimeout))
             {
                 HandleError(string.Format("K1TCP.K1X2Client.RequestSync 同步请求应答超时(超时时间:{0}毫秒)", ReqTimeout));
             }
+            lock (lockRequestInvokeMap)
+            {
+                requestInvokeMap.Remove(seq);
+            }
+            waitEvent.Dispose();
 
             return resRtn;
         }
@@ -318,10 +337,18 @@ namespace JALROZO.K1TCP
 
                     if (null != OnSubGateway)
                     {
-                        // Only the first max slots belong to this batch.
+                        // Only the first max slots belong to this batch. A listener's exception is
+                        // logged, and the rest of the batch is still handed on.
                         foreach (var tup in toHandlings.Take(max))
                         {
-                            OnSubGateway.Invoke(tup.Item1, tup.Item2);
+                            try
+                            {
+                                OnSubGateway.Invoke(tup.Item1, tup.Item2);
+                            }
+                            catch (Exception ex)
+                            {
+                                HandleError(ex);
+                            }
                         }
                     }
 
@@ -330,8 +357,7 @@ namespace JALROZO.K1TCP
                 }
                 catch
                 {
-                    // An exception from a listener abandons the rest of the batch. The pause keeps
-                    // a listener that always throws from spinning the CPU.
+                    // The pause keeps a failure that repeats from spinning the CPU.
                     System.Threading.Thread.Sleep(100);
                 }
             }
@@ -411,7 +437,7 @@ namespace JALROZO.K1TCP
                 {
                     // A failure while reporting the drop is logged, so it cannot stop the consumer
                     // loop.
-                    HandleError(string.Format("DequeueHandlingData data is overflow(丢弃挤压数据):{0}", dropped));
+                    HandleOverFlow(string.Format("DequeueHandlingData data is overflow(丢弃挤压数据):{0}", dropped));
                 }
                 catch (Exception ex)
                 {

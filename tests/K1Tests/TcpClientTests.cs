@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using JALROZO.K1TCP;
@@ -38,9 +41,23 @@ namespace K1Tests
     /// <summary>A K1Client that starts itself from its own INI, as K1MarketClient does.</summary>
     internal sealed class StartedK1Client : K1Client
     {
-        public StartedK1Client(string iniName)
+        public StartedK1Client(string iniName, OnReConnectOutOfLimit outOfLimit = null)
         {
             ConfigFileName = iniName;
+            OnReConnectOutOfLimit += outOfLimit;
+            K1TcpClientStart();
+        }
+    }
+
+    /// <summary>A client that subscribes OnConnect alone and counts it.</summary>
+    internal sealed class ConnectCountingClient : K1TcpClient
+    {
+        public int Connects;
+
+        public ConnectCountingClient(string iniName)
+        {
+            ConfigFileName = iniName;
+            OnConnect += c => Connects++;
             K1TcpClientStart();
         }
     }
@@ -104,11 +121,63 @@ namespace K1Tests
         }
 
         [Fact]
+        public void OnConnectIsRaisedForEveryReconnectWithoutAnOnDisconnectSubscriber()
+        {
+            var gateway = new GatewayServer(0);
+            TestFiles.WriteIni("connect-only.ini", $"[SERVER]\nServerNum=1\nIP1=127.0.0.1\nPort1={gateway.Start()}\n");
+            var client = new ConnectCountingClient("connect-only.ini");
+            try
+            {
+                Assert.Equal(1, client.Connects);
+                Assert.True(client.ReConnectForChangeAddress());
+                Assert.Equal(2, client.Connects);
+            }
+            finally
+            {
+                client.Dispose();
+                gateway.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailoverClosesUnansweredSocketsThenTellsEveryOutOfLimitSubscriber()
+        {
+            // A peer that accepts and never answers a heartbeat, listed as both servers.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            int port = ((IPEndPoint)silent.LocalEndpoint).Port;
+            TestFiles.WriteIni("silent.ini", $"[SYSTEM]\nStrategy=1\nMaxReConnTimes=1\nMaxSwitchTimes=1\nHeartbeatWaitTime=100\n[SERVER]\nServerNum=2\nIP1=127.0.0.1\nPort1={port}\nIP2=127.0.0.1\nPort2={port}\n");
+            var outOfLimit = new CountdownEvent(2);
+            OnReConnectOutOfLimit handler = () => outOfLimit.Signal();
+            var client = new StartedK1Client("silent.ini", handler + handler);
+            try
+            {
+                TestFiles.AssertSet(outOfLimit.WaitHandle, "both OnReConnectOutOfLimit subscribers");
+                Assert.False(client.Connected);
+                // The first connect and the switch to server 1 failed before the switch to server 2.
+                foreach (var failed in new[] { silent.AcceptSocket(), silent.AcceptSocket() })
+                {
+                    failed.ReceiveTimeout = TestFiles.Wait;
+                    var buffer = new byte[64];
+                    while (failed.Receive(buffer) > 0)
+                    {
+                    }
+                }
+            }
+            finally
+            {
+                client.Dispose();
+                silent.Stop();
+            }
+        }
+
+        [Fact]
         public void X2ClientRequestsAndPublishes()
         {
             var gateway = new GatewayServer(0);
             int port = gateway.Start();
-            string path = TestFiles.WriteIni("x2client.ini", $"[SYSTEM]\nSyncTimeout=5000\n[SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n");
+            // AsyncTimeout 0 waits without limit; SyncTimeout is the sync wait, not ReconnWaitTime.
+            string path = TestFiles.WriteIni("x2client.ini", $"[SYSTEM]\nAsyncTimeout=0\nSyncTimeout=2000\nReconnWaitTime=30000\n[SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n");
             var publisher = new K1X2Client(new ServerConfig { ConfigFullPath = path });
             var subscriber = new K1X2Client(new ServerConfig { ConfigFullPath = path });
             var pushed = new ManualResetEvent(false);
@@ -123,6 +192,9 @@ namespace K1Tests
                 Assert.Equal(new object[] { 1, "quotes", "svc", "async" }, new object[] { answer.PackType, answer.DestUrl, answer.Service, Encoding.UTF8.GetString(answer.PackData) });
 
                 Assert.Equal("sync", Encoding.UTF8.GetString(publisher.RequestSync(X2Request(0, "sync")).PackData));
+                var watch = Stopwatch.StartNew();
+                Assert.Null(publisher.RequestSync(X2Request(5, "the gateway answers no pack type 5")));
+                Assert.InRange(watch.ElapsedMilliseconds, 1900, 15000);
 
                 var called = new ManualResetEvent(false);
                 K1X2Msg callbackAnswer = null;
@@ -152,7 +224,7 @@ namespace K1Tests
         public DefaultIniFixture()
         {
             int port = Gateway.Start();
-            TestFiles.WriteIni("K1TCP.ini", $"[SYSTEM]\nSyncTimeout=5000\n[MARKET_SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n[SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n");
+            TestFiles.WriteIni("K1TCP.ini", $"[SYSTEM]\nSyncTimeout=5000\nMARKET_SERVER_EnableOptimal=true\n[MARKET_SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n[SERVER]\nServerNum=1\nLastNum=1\nIP1=127.0.0.1\nPort1={port}\n");
         }
 
         public void Dispose() => Gateway.Stop();
@@ -164,6 +236,9 @@ namespace K1Tests
         public void MarketClientRequestsAreAnswered()
         {
             var client = K1MarketClient.GetInstance();
+            // GetInstance has started the client; StartClient pings the hosts and keeps one connection.
+            client.StartClient();
+            Assert.True(client.ServerCfg.HostAddress.Single().Latecy > 0);
             var req = new K1MarketRequest { Method = "quote", Params = new byte[] { 4, 5, 6 } };
 
             var res = client.RequestAsync(req).Result;
