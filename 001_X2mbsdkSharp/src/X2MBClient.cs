@@ -112,14 +112,18 @@ namespace X2mbsdkSharp
     }
 
     /// <summary>
-    /// BeginInvoke runs the handler on a thread pool thread, so native code gets 0 back without
-    /// waiting for the handler. Only the event id is forwarded.
+    /// BeginInvoke runs each handler on a thread pool thread, so native code gets 0 back without
+    /// waiting for the handlers. Only the event id is forwarded.
     /// </summary>
     private int X2OnEvent(X2mbEventType eventId, IntPtr pEventData, IntPtr pUserData)
     {
       OnX2EventHandler eventHandler = this.OnEventHandler;
       if (eventHandler != null)
-        eventHandler.BeginInvoke(eventId, (AsyncCallback) null, (object) null);
+      {
+        // BeginInvoke takes one target at a time.
+        foreach (OnX2EventHandler handler in eventHandler.GetInvocationList())
+          handler.BeginInvoke(eventId, (AsyncCallback) null, (object) null);
+      }
       return 0;
     }
 

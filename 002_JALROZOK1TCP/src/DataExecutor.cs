@@ -227,7 +227,7 @@ namespace JALROZO.K1TCP
                     unhandledQueue = new ConcurrentQueue<T1>();
                     try
                     {
-                        dataHandler.HandleError($"unhandled data is overflow(丢弃挤压数据):{droppedCount}");
+                        dataHandler.HandleOverFlow($"unhandled data is overflow(丢弃挤压数据):{droppedCount}");
                     }
                     catch (Exception ex)
                     {

@@ -134,11 +134,12 @@ namespace JALROZO.K1TCP
         #region 构造函数
         public K1X2SdkClient(ServerConfig serverConfig, Action<K1TcpClient> action = null)
         {
-            // Runs before any config is read, so the caller can adjust the instance, for example
-            // its name, before the constructor uses it.
+            this.serverName = "SERVER";
+            SetTcpClientName("K1X2");
+            // Runs after the defaults are set and before any config is read, so the caller can
+            // adjust the instance, for example its name, before the constructor uses it.
             action?.Invoke(this);
             serverConfig = GetServerConfig(serverConfig);
-            this.serverName = "SERVER";
             // The same BatchCount, MaxUnhandle and MinWaitTime drive the response executor, the
             // switch executor and the publish batch array.
             dataExecutor = new DataExecutor<K1X2Msg>(this, serverConfig.BatchCount, serverConfig.MaxUnhandle, serverConfig.MinWaitTime);
@@ -151,7 +152,6 @@ namespace JALROZO.K1TCP
             // Every message that no pending async request claims is routed here first, and from
             // here to the sync map or the publish queue.
             OnIncomingPacket += OnIncomingPacketHandle;
-            SetTcpClientName("K1X2");
             this.ServerCfg = serverConfig;
 
             // The publish handling thread starts before the native client exists. It only blocks
@@ -392,8 +392,9 @@ namespace JALROZO.K1TCP
         private void HandlingMsg()
         {
             HandleInfo("K1X2SdkClient start HandlingMsg thread...");
-            // Runs for the life of the process. An exception from a subscriber is swallowed and
-            // followed by a 100 ms pause, so one bad handler cannot stop dispatch.
+            // Runs for the life of the process. An exception from a subscriber is logged and the
+            // rest of the batch is still dispatched; any other failure is followed by a 100 ms
+            // pause.
             while (true)
             {
                 try
@@ -410,7 +411,14 @@ namespace JALROZO.K1TCP
                         // belong to the current batch.
                         foreach (var item in toHandlings.Take(count))
                         {
-                            OnSubGateway(item.Item1, item.Item2);
+                            try
+                            {
+                                OnSubGateway(item.Item1, item.Item2);
+                            }
+                            catch (Exception ex)
+                            {
+                                HandleError(ex);
+                            }
                         }
                     }
                     Thread.Sleep(1);
@@ -490,7 +498,7 @@ namespace JALROZO.K1TCP
                 // 挤压数据丢弃
                 var droppedCount = handlingQueue.Count;
                 handlingQueue = new ConcurrentQueue<Tuple<K1X2SdkClient, K1X2Msg>>();
-                HandleError($"K1X2SdkClient DequeueHandlingData data is overflow(丢弃挤压数据):{droppedCount}");
+                HandleOverFlow($"K1X2SdkClient DequeueHandlingData data is overflow(丢弃挤压数据):{droppedCount}");
             }
             return toHandlings.Length;
         }
@@ -854,17 +862,20 @@ namespace JALROZO.K1TCP
                     OnConnect(this);
                 }
                 HandleInfo($"K1X2SdkClient has X2OnConnect IP:{Host} Port:{Port}");
-                //cancel token
-                _autoSwitchTokenSource?.Cancel();
-                _autoSwitchTokenSource?.Dispose();//连接上可以直接释放
+                //cancel token，连接上可以直接释放
+                CancelToken(false);
                 //通知客户端连接完成
                 HandleInfo($"K1X2SdkClient has OnAutoSwicthIpConnected IP:{Host} Port:{Port}");
                 // The switched event is raised only when this connect came from
                 // AutoSwicthIpConnecting, which sets the flag just before connecting.
                 if (_autoSwitchedRet.IsSet)
                 {
-                    // BeginInvoke runs subscribers without blocking the SDK callback thread.
-                    OnAutoSwicthIpConnected?.BeginInvoke(ServerCfg.Ip, ServerCfg.Port, null, null);
+                    // BeginInvoke runs subscribers without blocking the SDK callback thread; it
+                    // takes one target at a time.
+                    foreach (var handler in OnAutoSwicthIpConnected?.GetInvocationList() ?? new Delegate[0])
+                    {
+                        ((OnSwicthIpConnected)handler).BeginInvoke(ServerCfg.Ip, ServerCfg.Port, null, null);
+                    }
                     _autoSwitchedRet.Reset();
                 }
 
@@ -1274,8 +1285,8 @@ namespace JALROZO.K1TCP
                         ServerCfg.HostAddress[i].Latecy = latecy;
                     }
                     var oldIndex = ServerCfg.HostAddress.FindIndex(p => p.IsDefault);
-                    // If no host answered, lestIndex stays -1 and the number passed on is 0.
-                    if (oldIndex != lestIndex)
+                    // If no host answered, lestIndex stays -1 and the default is kept.
+                    if (lestIndex > -1 && oldIndex != lestIndex)
                     {
                         TrySetDefaultServerItemByIndex(lestIndex + 1);
                     }
@@ -1449,10 +1460,10 @@ namespace JALROZO.K1TCP
                     var index = ServerCfg.HostAddress.FindIndex(p => p.Index == item.Index);
                     if (index > -1)
                     {
-                        // If the replaced host was the default, all flags are cleared and the
-                        // incoming item's IsDefault decides. If that is false too,
+                        // If the replaced host or the incoming item is the default, all flags are
+                        // cleared and the incoming item's IsDefault decides. If that is false,
                         // UpdateDefaultWithNum promotes the first host.
-                        if (ServerCfg.HostAddress[index].IsDefault)
+                        if (ServerCfg.HostAddress[index].IsDefault || item.IsDefault)
                         {
                             for (int i = 0; i < ServerCfg.HostAddress.Count; ++i)
                             {
@@ -1489,7 +1500,7 @@ namespace JALROZO.K1TCP
 
         private void UpdateINI(bool hasRemoveItem = false)
         {
-            if (hasRemoveItem)
+            if (hasRemoveItem && ServerCfg.ConfigFullPath != null)
             {
                 // HostNum is already the reduced count, so HostNum + 1 is the slot left over after
                 // the list shifted down. For example, going from 3 to 2 hosts clears slot 3.
@@ -1536,12 +1547,16 @@ namespace JALROZO.K1TCP
             // Publish packets go to the handling thread. Other packet types are ignored.
             if (K1Util.X2_PACKET_ANSWER == res.PackType)
             {
-                if (requestInvokeMap.Contains(sequence))
+                Tuple<K1X2Msg, X2AsyncCallback, object> req = null;
+                lock (requestInvokeMap)
                 {
-                    var req = (Tuple<K1X2Msg, X2AsyncCallback, object>)requestInvokeMap[sequence];
-                    requestInvokeMap.Remove(sequence);
-                    req.Item2?.Invoke(res, req.Item1, req.Item3);
+                    if (requestInvokeMap.Contains(sequence))
+                    {
+                        req = (Tuple<K1X2Msg, X2AsyncCallback, object>)requestInvokeMap[sequence];
+                        requestInvokeMap.Remove(sequence);
+                    }
                 }
+                req?.Item2?.Invoke(res, req.Item1, req.Item3);
             }
             else if (K1Util.X2_PACKET_PUBLISH == res.PackType)
             {
@@ -1637,14 +1652,22 @@ namespace JALROZO.K1TCP
             req.Sequence = sequence;
             HandleDebugByRequestSync(req, syncTimeout);
             // Registered before sending, in case the reply also arrives through
-            // OnIncomingPacketHandle. The returned value still comes from pRspMsg below.
-            requestInvokeMap.Add(sequence, new Tuple<K1X2Msg, X2AsyncCallback, object>(req, (res1, req1, obj1) => { response = res1; }, null));
+            // OnIncomingPacketHandle. The returned value still comes from pRspMsg below, and the
+            // entry is removed once the send returns.
+            lock (requestInvokeMap)
+            {
+                requestInvokeMap.Add(sequence, new Tuple<K1X2Msg, X2AsyncCallback, object>(req, (res1, req1, obj1) => { response = res1; }, null));
+            }
             X2Message pRspMsg = null;
             var syncReq = Converter(req);
 
             HandleDebugByX2mbSdk("K1X2SdkClient Begin X2mbSdkSendMsg");
             var result = client.X2mbSdkSendMsg(syncReq, ref pRspMsg, syncTimeout);
             HandleDebugByX2mbSdk("K1X2SdkClient End X2mbSdkSendMsg");
+            lock (requestInvokeMap)
+            {
+                requestInvokeMap.Remove(sequence);
+            }
             client.ReleaseMessage(syncReq);
             if (result != 0)
             {

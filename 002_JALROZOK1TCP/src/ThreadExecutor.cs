@@ -82,8 +82,13 @@ namespace JALROZO.K1TCP {
                     }
                     var toHandle = toHandles.Take(count);
                     foreach (var item in toHandle) {
-                        //调用处理事件
-                        dataHandler.Invoke(item);
+                        //调用处理事件，单条异常不影响本批其余数据
+                        try {
+                            dataHandler.Invoke(item);
+                        }
+                        catch (Exception e) {
+                            exceptionHandler.Invoke(e);
+                        }
                     }
                     Thread.Sleep(1);
                 }

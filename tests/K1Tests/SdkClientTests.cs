@@ -7,6 +7,14 @@ using Xunit;
 
 namespace K1Tests
 {
+    /// <summary>A K1X2SdkClient whose constructor callback points it at another INI section.</summary>
+    internal sealed class NamedSdkClient : K1X2SdkClient
+    {
+        public NamedSdkClient(ServerConfig config, string section) : base(config, c => ((NamedSdkClient)c).serverName = section)
+        {
+        }
+    }
+
     public class SdkClientTests
     {
         private static ServerConfig Config(params int[] ports)
@@ -70,11 +78,11 @@ namespace K1Tests
         [Fact]
         public void ServerListEditsKeepTheIniInStep()
         {
-            string path = TestFiles.WriteIni("sdk-list.ini", "[SYSTEM]\nStrategy=1\n[SERVER]\nServerNum=2\nLastNum=1\nServerName1=a\nIP1=127.0.0.1\nPort1=9001\nServerName2=b\nIP2=127.0.0.2\nPort2=9002\n");
-            var client = new K1X2SdkClient(new ServerConfig { ConfigFullPath = path });
+            string path = TestFiles.WriteIni("sdk-list.ini", "[SYSTEM]\nStrategy=1\n[QUOTES]\nServerNum=2\nLastNum=1\nServerName1=a\nIP1=127.0.0.1\nPort1=9001\nServerName2=b\nIP2=127.0.0.2\nPort2=9002\n");
+            var client = new NamedSdkClient(new ServerConfig { ConfigFullPath = path }, "QUOTES");
             var changed = new List<string>();
             client.OnDefaultServerItemChanged += item => changed.Add(item.ServerName);
-            string Ini(string key) => K1IniHelper.Read("SERVER", key, "-", path);
+            string Ini(string key) => K1IniHelper.Read("QUOTES", key, "-", path);
             try
             {
                 Assert.Equal(new[] { "a", "b" }, client.GetServerItems().ConvertAll(i => i.ServerName));
@@ -97,6 +105,11 @@ namespace K1Tests
                 Assert.Equal("2", Ini("LastNum"));
                 Assert.True(client.GetServerItems()[1].IsDefault);
                 Assert.Equal(2, changed.Count);
+
+                // An update that makes another host the default clears the old default.
+                Assert.True(client.TryUpdateServerItem(new ServerItem { Index = 1, ServerName = "b", IP = "127.0.0.2", Port = 9002, IsDefault = true }));
+                Assert.Equal(new[] { true, false }, client.GetServerItems().ConvertAll(i => i.IsDefault));
+                Assert.Equal("1", Ini("LastNum"));
             }
             finally
             {
