@@ -48,7 +48,7 @@ namespace JALROZO.K1TCP
 
                         bw.Write(encodeData);
                     }
-                    else if (buffMsg.Encrypt == K1Util.ENCRYPT_NONE)
+                    else // ENCRYPT_NONE and any other value: the payload goes as it is
                     {
                         var dataLenBytes = BitConverter.GetBytes(buffMsg.RawData.Length);
                         Array.Reverse(dataLenBytes);
@@ -163,9 +163,9 @@ namespace JALROZO.K1TCP
                 dataLenBytes[i] = br.ReadByte();
             }
             var dataLen = BitConverter.ToInt32(dataLenBytes, 0);
-            // A zero or negative length has no body; negatives are later dropped by Decode's range
-            // check.
-            if (dataLen <= 0)
+            // A zero, negative or oversized length has no body read; such lengths are later dropped
+            // by Decode's range check instead of waiting for a body that never comes.
+            if (dataLen <= 0 || dataLen > 100000000)
             {
                 baseMsg.Length = dataLen;
                 baseMsg.RawData = new byte[0];
@@ -185,9 +185,17 @@ namespace JALROZO.K1TCP
             // With any other Encrypt value RawData stays null and Length stays 0.
             if (baseMsg.Encrypt == K1Util.ENCRYPT_JALRADEX)
             {
-                var deData = K1AESHelper.AesDecrypt(byteData);
-                baseMsg.Length = deData.Length;
-                baseMsg.RawData = deData;
+                try
+                {
+                    var deData = K1AESHelper.AesDecrypt(byteData);
+                    baseMsg.Length = deData.Length;
+                    baseMsg.RawData = deData;
+                }
+                catch (System.Security.Cryptography.CryptographicException)
+                {
+                    // A body that does not decrypt is dropped by Decode's range check.
+                    baseMsg.Length = -1;
+                }
             }
             else if (baseMsg.Encrypt == K1Util.ENCRYPT_NONE)//不处理或者其他加密
             {
