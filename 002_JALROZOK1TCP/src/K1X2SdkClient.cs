@@ -1362,9 +1362,12 @@ namespace JALROZO.K1TCP
                             ServerCfg.Ip = ServerCfg.HostAddress[i].IP;
                             ServerCfg.Port = ServerCfg.HostAddress[i].Port;
                             ServerCfg.LastNum = serverNum;
-                            // Only LastNum is persisted. The rest of the host list in the INI is
-                            // left as it is.
-                            K1IniHelper.Write(serverName, $"LastNum", $"{serverNum}", serverConfigFullPath);
+                            // Only LastNum is persisted, when there is an INI. The rest of the host
+                            // list in the INI is left as it is.
+                            if (serverConfigFullPath != null)
+                            {
+                                K1IniHelper.Write(serverName, $"LastNum", $"{serverNum}", serverConfigFullPath);
+                            }
                         }
                         else
                         {

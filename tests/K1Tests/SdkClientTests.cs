@@ -37,7 +37,14 @@ namespace K1Tests
         {
             var gateway = new GatewayServer(0);
             int port = gateway.Start();
-            var client = new K1X2SdkClient(Config(port, TestFiles.ClosedPort()));
+            var config = Config(port, TestFiles.ClosedPort());
+            // The default is the unreachable second host, until optimal selection picks the gateway.
+            config.EnableOptimal = true;
+            config.Port = config.HostAddress[1].Port;
+            config.LastNum = 2;
+            config.HostAddress[0].IsDefault = false;
+            config.HostAddress[1].IsDefault = true;
+            var client = new K1X2SdkClient(config);
             var connected = new ManualResetEvent(false);
             var disconnected = new ManualResetEvent(false);
             var pushed = new ManualResetEvent(false);
@@ -50,6 +57,7 @@ namespace K1Tests
                 client.StartClient();
                 TestFiles.AssertSet(connected, "OnConnect");
                 Assert.True(client.Connected);
+                Assert.Equal(new[] { true, false }, client.GetServerItems().ConvertAll(i => i.IsDefault));
 
                 var answer = client.RequestAsync(TcpClientTests.X2Request(0, "async")).Result;
                 Assert.Equal(new object[] { 1, "quotes", "svc", "async" }, new object[] { answer.PackType, answer.DestUrl, answer.Service, Encoding.UTF8.GetString(answer.PackData) });
