@@ -1,39 +1,17 @@
-using System;
-
-namespace JALROZO.K1TCP
-{
-    [Obsolete("建议使用OnK1TcpEventHandler代替")]
-    public sealed class K1TcpLoggerFactory
-    {
+namespace JALROZO.K1TCP {
+    /// <summary>
+    /// K1的TCP通讯日志记录器
+    /// </summary>
+    public interface IK1TcpLogger {
         /// <summary>
-        /// Default logger drops info and writes errors to the console; setting null makes every
-        /// LogInfo/LogError call throw.
+        /// 记录信息
         /// </summary>
-        private static IK1TcpLogger logger = new DefaultK1TcpLogger();
-
-        public static IK1TcpLogger Logger
-        {
-            get
-            {
-                return logger;
-            }
-            set
-            {
-                logger = value;
-            }
-        }
-    }
-
-    internal class DefaultK1TcpLogger : IK1TcpLogger
-    {
-        public void LogInfo(string info)
-        {
-            //默认不处理
-        }
-
-        public void LogError(string error)
-        {
-            Console.WriteLine(error);
-        }
+        /// <param name="info"></param>
+        void LogInfo(string info);
+        /// <summary>
+        /// 记录错误
+        /// </summary>
+        /// <param name="error"></param>
+        void LogError(string error);
     }
 }
