@@ -11,7 +11,7 @@ namespace X2mbsdkSharp
   {
     internal static string IntPtrToStringAnsi(IntPtr ptr)
     {
-      return ptr == IntPtr.Zero ? (string) null : Marshal.PtrToStringAnsi(ptr);
+      return ptr == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(ptr);
     }
 
     /// <summary>
@@ -21,7 +21,7 @@ namespace X2mbsdkSharp
     internal static string IntPtrToString(IntPtr ptr, Encoding encoding)
     {
       if (ptr == IntPtr.Zero)
-        return (string) null;
+        return null;
       int length = 0;
       while (Marshal.ReadByte(ptr, length) != 0)
         ++length;

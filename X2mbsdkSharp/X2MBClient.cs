@@ -55,7 +55,7 @@ namespace X2mbsdkSharp
     public string X2mbSdkGetLocalAddr()
     {
       if (this.clientPtr == IntPtr.Zero)
-        return (string) null;
+        return null;
       IntPtr conPtr = NativeMethods.X2mbSdkGetLocalAddr(this.clientPtr);
       return MarshalHelper.IntPtrToStringAnsi(conPtr);
     }
@@ -63,7 +63,7 @@ namespace X2mbsdkSharp
     public string X2mbSdkGetPeerAddr()
     {
       if (this.clientPtr == IntPtr.Zero)
-        return (string) null;
+        return null;
       IntPtr conPtr = NativeMethods.X2mbSdkGetPeerAddr(this.clientPtr);
       return MarshalHelper.IntPtrToStringAnsi(conPtr);
     }
@@ -71,24 +71,24 @@ namespace X2mbsdkSharp
     public string X2mbSdkGetErrorInfo(int errorCode)
     {
       if (errorCode == 0)
-        return (string) null;
+        return null;
       // -10000000 is the wrapper's own code for a failed client creation, so it is answered here
       // without a native call.
-      if (errorCode == -10000000)
-        return "X2MBClient[X2mbsdkSharp] IntPtr Create Error";
+      if (errorCode == X2mbConstants.X2MBClientCreateErrorCode)
+        return X2mbConstants.X2MBClientCreateErrorMsg;
       IntPtr clientErrPtr = NativeMethods.X2mbSdkGetErrorInfo(this.clientPtr, errorCode);
       return MarshalHelper.IntPtrToStringAnsi(clientErrPtr);
     }
 
     public int X2mbSdkSetOption(X2mbClientOption option, string confValue)
     {
-      return this.clientPtr == IntPtr.Zero ? -10000000 : NativeMethods.X2mbSdkSetOption(this.clientPtr, option, confValue);
+      return this.clientPtr == IntPtr.Zero ? X2mbConstants.X2MBClientCreateErrorCode : NativeMethods.X2mbSdkSetOption(this.clientPtr, option, confValue);
     }
 
     public int X2mbSdkInit()
     {
       if (this.clientPtr == IntPtr.Zero)
-        return -10000000;
+        return X2mbConstants.X2MBClientCreateErrorCode;
       // Handlers are attached before the struct is passed to native init, because the struct goes
       // by value.
       this.x2mbCallback = new X2mbCallback();
@@ -96,18 +96,18 @@ namespace X2mbsdkSharp
       this.x2mbCallback.X2mbOnDisConnect += new OnDisConnect(this.X2OnDisConnect);
       this.x2mbCallback.X2mbOnMsg += new OnMsg(this.X2OnMsg);
       this.x2mbCallback.X2mbOnPush += new OnPush(this.X2OnPush);
-      GC.KeepAlive((object) this.x2mbCallback);
+      GC.KeepAlive(this.x2mbCallback);
       return NativeMethods.X2mbSdkInit(this.clientPtr, this.x2mbCallback, null);
     }
 
     public int X2mbSdkSetEventCallback()
     {
       if (this.clientPtr == IntPtr.Zero)
-        return -10000000;
+        return X2mbConstants.X2MBClientCreateErrorCode;
       this.x2MbEventCallback = new X2MbEventCallback();
       this.x2MbEventCallback.X2mbOnEvent += new OnEventHandler(this.X2OnEvent);
       this.x2MbEventCallback.X2mbOnDiscardPackets += new OnDiscardPackets(this.X2OnDiscardPackets);
-      GC.KeepAlive((object) this.x2MbEventCallback);
+      GC.KeepAlive(this.x2MbEventCallback);
       return NativeMethods.X2mbSdkSetEventCallback(this.clientPtr, this.x2MbEventCallback);
     }
 
@@ -122,7 +122,7 @@ namespace X2mbsdkSharp
       {
         // BeginInvoke takes one target at a time.
         foreach (OnX2EventHandler handler in eventHandler.GetInvocationList())
-          handler.BeginInvoke(eventId, (AsyncCallback) null, (object) null);
+          handler.BeginInvoke(eventId, null, null);
       }
       return 0;
     }
@@ -134,22 +134,22 @@ namespace X2mbsdkSharp
         return;
       // The native array is valid only during this callback, so it is read into a list before the
       // handler is called.
-      onDiscardPackets((IEnumerable<X2Message>) new List<X2Message>(this.IntPtrToX2MessageArray(packetIdArray, (int) arraySize)));
+      onDiscardPackets(new List<X2Message>(this.IntPtrToX2MessageArray(packetIdArray, (int) arraySize)));
     }
 
     /// <summary>
-    /// byteLength counts pointers, not bytes. For example, with 8-byte pointers, i = 3 reads offset
+    /// arraySize counts pointers, not bytes. For example, with 8-byte pointers, i = 3 reads offset
     /// 24. Null entries yield null.
     /// </summary>
-    public IEnumerable<X2Message> IntPtrToX2MessageArray(IntPtr pointerInt, int byteLength)
+    public IEnumerable<X2Message> IntPtrToX2MessageArray(IntPtr pointerArray, int arraySize)
     {
-      for (int i = 0; i < byteLength; ++i)
-        yield return this.CreateMessage(Marshal.ReadIntPtr(pointerInt, i * IntPtr.Size));
+      for (int i = 0; i < arraySize; ++i)
+        yield return this.CreateMessage(Marshal.ReadIntPtr(pointerArray, i * IntPtr.Size));
     }
 
     public int X2mbSdkGetLastError()
     {
-      return this.clientPtr == IntPtr.Zero ? -10000000 : NativeMethods.X2mbSdkGetLastError(this.clientPtr);
+      return this.clientPtr == IntPtr.Zero ? X2mbConstants.X2MBClientCreateErrorCode : NativeMethods.X2mbSdkGetLastError(this.clientPtr);
     }
 
     public string X2mbSdkGetLastErrorInfo()
@@ -162,7 +162,7 @@ namespace X2mbsdkSharp
 
     public int X2mbSdkConnect()
     {
-      return this.clientPtr == IntPtr.Zero ? -10000000 : NativeMethods.X2mbSdkConnect(this.clientPtr);
+      return this.clientPtr == IntPtr.Zero ? X2mbConstants.X2MBClientCreateErrorCode : NativeMethods.X2mbSdkConnect(this.clientPtr);
     }
 
     public void X2mbSdkDisConnect()
@@ -183,26 +183,26 @@ namespace X2mbsdkSharp
       // The ping calls do not use the client handle, but a missing client returns the creation
       // error code without pinging, as the other calls do.
       if (this.clientPtr == IntPtr.Zero)
-        return -10000000;
+        return X2mbConstants.X2MBClientCreateErrorCode;
       return NativeMethods.X2mbSdkPing(ip, port, ref latency);
     }
 
     public int X2mbSdkPingRealBackend(string ip, int port, ref int latency)
     {
       if (this.clientPtr == IntPtr.Zero)
-        return -10000000;
+        return X2mbConstants.X2MBClientCreateErrorCode;
       return NativeMethods.X2mbSdkPingRealBackend(ip, port, ref latency);
     }
 
     private X2Message CreateMessage(IntPtr msgPtr)
     {
       // A zero native pointer maps to null, so handlers and callers can receive null messages.
-      return msgPtr == IntPtr.Zero ? (X2Message) null : new X2Message(msgPtr);
+      return msgPtr == IntPtr.Zero ? null : new X2Message(msgPtr);
     }
 
     public X2Message CreateEmptyMessage()
     {
-      return this.clientPtr == IntPtr.Zero ? (X2Message) null : new X2Message(NativeMethods.X2mbSdkCreateEmptyMessage(this.clientPtr));
+      return this.clientPtr == IntPtr.Zero ? null : new X2Message(NativeMethods.X2mbSdkCreateEmptyMessage(this.clientPtr));
     }
 
     public void ReleaseMessage(X2Message x2Message)
@@ -218,7 +218,7 @@ namespace X2mbsdkSharp
     public X2Message X2mbSdkDeserializeMessage(byte[] data)
     {
       if (data == null || this.clientPtr == IntPtr.Zero)
-        return (X2Message) null;
+        return null;
       IntPtr pData = MarshalHelper.ByteToIntPtr(data);
       // An empty array is passed with length 0.
       uint byteLength = (uint) data.Length;
@@ -282,15 +282,15 @@ namespace X2mbsdkSharp
       {
         if (disposing)
         {
-          this.version = (string) null;
+          this.version = null;
           this.x2mbCallback.X2mbOnConnect -= new OnConnect(this.X2OnConnect);
           this.x2mbCallback.X2mbOnDisConnect -= new OnDisConnect(this.X2OnDisConnect);
           this.x2mbCallback.X2mbOnMsg -= new OnMsg(this.X2OnMsg);
           this.x2mbCallback.X2mbOnPush -= new OnPush(this.X2OnPush);
-          GC.SuppressFinalize((object) this.x2mbCallback);
+          GC.SuppressFinalize(this.x2mbCallback);
           this.x2MbEventCallback.X2mbOnEvent -= new OnEventHandler(this.X2OnEvent);
           this.x2MbEventCallback.X2mbOnDiscardPackets -= new OnDiscardPackets(this.X2OnDiscardPackets);
-          GC.SuppressFinalize((object) this.x2MbEventCallback);
+          GC.SuppressFinalize(this.x2MbEventCallback);
         }
         NativeMethods.X2mbSdkDestroyClient(this.clientPtr);
         this.disposedValue = true;
@@ -307,7 +307,7 @@ namespace X2mbsdkSharp
     public void Dispose()
     {
       this.Dispose(true);
-      GC.SuppressFinalize((object) this);
+      GC.SuppressFinalize(this);
     }
   }
 }

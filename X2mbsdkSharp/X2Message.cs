@@ -205,12 +205,11 @@ namespace X2mbsdkSharp
     public byte[] Serialize()
     {
       if (this._msgPtr == IntPtr.Zero)
-        return (byte[]) null;
+        return null;
       uint out_buf_len = 0;
       // Native code writes the buffer length. It is cast to int for the copy.
-      IntPtr serizailizePtr = NativeMethods.X2mbSdkSerializeMessage(this._msgPtr, ref out_buf_len);
-      byte[] data = MarshalHelper.IntPtrToByte(serizailizePtr, (int) out_buf_len);
-      return data;
+      IntPtr serializedPtr = NativeMethods.X2mbSdkSerializeMessage(this._msgPtr, ref out_buf_len);
+      return MarshalHelper.IntPtrToByte(serializedPtr, (int) out_buf_len);
     }
   }
 }
