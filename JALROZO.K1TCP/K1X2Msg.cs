@@ -125,11 +125,11 @@ namespace JALROZO.K1TCP
             }
             if (index > 0)
             {
-                byte[] iprHead = new byte[index];
-                Array.Copy(msg.RawData, iprHead, index);
+                byte[] headBytes = new byte[index];
+                Array.Copy(msg.RawData, headBytes, index);
                 // A payload byte equal to 2 cannot end up here, because the header was cut at the
                 // first 1 and header text must not contain byte 1 or 2.
-                List<string> headStrings = ByteArraySplit(iprHead, 2);
+                List<string> headStrings = ByteArraySplit(headBytes, 2);
                 // Fewer than 11 fields leaves the header at its defaults, but the payload is still
                 // extracted. Numeric fields that are not valid integers make Parse throw
                 // FormatException.
@@ -153,11 +153,11 @@ namespace JALROZO.K1TCP
                     }
                 }
 
-                int packHeadLen = msg.RawData.Length - (index + 1);
-                if (packHeadLen > 0)
+                int packDataLen = msg.RawData.Length - (index + 1);
+                if (packDataLen > 0)
                 {
-                    k1msg.PackData = new byte[packHeadLen];
-                    Array.Copy(msg.RawData, index + 1, k1msg.PackData, 0, packHeadLen);
+                    k1msg.PackData = new byte[packDataLen];
+                    Array.Copy(msg.RawData, index + 1, k1msg.PackData, 0, packDataLen);
                 }
                 else
                 {
@@ -184,100 +184,100 @@ namespace JALROZO.K1TCP
             k1msg.Flag = K1Util.FLAG_NORMAL;
             k1msg.Compress = K1Util.COMPRESS_NONE;
             k1msg.Encrypt = K1Util.ENCRYPT_NONE;
-            k1msg.Sequence = (int)msg.Sequence;
+            k1msg.Sequence = msg.Sequence;
             MemoryStream bodyData = new MemoryStream();
 
             BinaryWriter bw = new BinaryWriter(bodyData, new UTF8Encoding());
-            byte one = 1;
-            byte two = 2;
-            String oneString = msg.PackType.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            byte headEnd = 1;
+            byte separator = 2;
+            String field = msg.PackType.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
 
-            oneString = msg.DestUrl;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.DestUrl;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.SrcUrl;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.SrcUrl;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
 
-            oneString = msg.PackId.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.PackId.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
 
-            oneString = msg.PackLen.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.PackLen.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.ReturnCode.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.ReturnCode.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.Protocol.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.Protocol.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.Service;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.Service;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.FnUrl;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.FnUrl;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.Zone.ToString();
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.Zone.ToString();
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.Token;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.Token;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
-            bw.Write((byte)two);
+            bw.Write(separator);
 
-            oneString = msg.Reference;
-            if (!String.IsNullOrEmpty(oneString))
+            field = msg.Reference;
+            if (!String.IsNullOrEmpty(field))
             {
-                bw.Write(Encoding.UTF8.GetBytes(oneString));
+                bw.Write(Encoding.UTF8.GetBytes(field));
             }
             // Byte 1 replaces the separator after the last field and marks where the payload
             // begins.
-            bw.Write((byte)one);
+            bw.Write(headEnd);
 
             // Only PackLen decides whether a payload is written. When it is positive, the whole
             // PackData array is written regardless of its length, and PackData must not be null.
