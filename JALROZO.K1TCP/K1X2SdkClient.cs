@@ -194,9 +194,9 @@ namespace JALROZO.K1TCP
             ServerConfig config = new ServerConfig();
             config.ConfigFullPath = serverConfigFullPath;
 
-            string IP;
-            string Port;
-            string ServerName;
+            string ip;
+            string port;
+            string remark;
 
             // A missing ServerNum or LastNum defaults to 1. A non-numeric value throws
             // FormatException out of the constructor, tagged with the section name.
@@ -292,17 +292,17 @@ namespace JALROZO.K1TCP
                 // Index values can have gaps until UpdateDefaultWithNum renumbers them.
                 for (int i = 1; i <= config.HostNum; i++)
                 {
-                    IP = K1IniHelper.Read(serverName, $"IP{i}", null, serverConfigFullPath);
-                    Port = K1IniHelper.Read(serverName, $"Port{i}", null, serverConfigFullPath);
-                    ServerName = K1IniHelper.Read(serverName, $"ServerName{i}", null, serverConfigFullPath);
-                    if (IP != null && Port != null)
+                    ip = K1IniHelper.Read(serverName, $"IP{i}", null, serverConfigFullPath);
+                    port = K1IniHelper.Read(serverName, $"Port{i}", null, serverConfigFullPath);
+                    remark = K1IniHelper.Read(serverName, $"ServerName{i}", null, serverConfigFullPath);
+                    if (ip != null && port != null)
                     {
                         var serverItem = new ServerItem();
-                        serverItem.IP = IP;
+                        serverItem.IP = ip;
                         // A non-numeric port throws here. The catch below logs it and returns the
                         // hosts read so far.
-                        serverItem.Port = int.Parse(Port);
-                        serverItem.ServerName = ServerName;
+                        serverItem.Port = int.Parse(port);
+                        serverItem.ServerName = remark;
                         // The host whose INI number equals LastNum becomes the default. If no slot
                         // matches, no host is marked default.
                         serverItem.IsDefault = i == config.LastNum;
@@ -737,9 +737,9 @@ namespace JALROZO.K1TCP
 
                 HandleClientToErrorInfo(() =>
                 {
-                    var read = client.X2mbSdkInit();
-                    _initIsSuccess = read == 0;
-                    return read;
+                    var initResult = client.X2mbSdkInit();
+                    _initIsSuccess = initResult == 0;
+                    return initResult;
                 }, $"K1X2SdkClient X2Sdk X2SdkInit");
 
                 HandleClientToErrorInfo(() => client.X2mbSdkSetEventCallback(), $"K1X2SdkClient X2Sdk X2mbSdkSetEventCallback");
@@ -1006,14 +1006,14 @@ namespace JALROZO.K1TCP
             {
                 #region  轮询 第一个最优节点
 
-                int latecy = 0;
+                int latency = 0;
                 for (int i = 0; i < ServerCfg.HostAddress.Count; i++)
                 {
                     if (TryGetIpPortInfo(ServerCfg.HostAddress[i], ref ip, ref port))
                     {
-                        latecy = 0;
+                        latency = 0;
                         HandleDebugByX2mbSdk("K1X2SdkClient Begin X2mbSdkPing");
-                        if (client.X2mbSdkPing(ip, port, ref latecy) == 0 && latecy > 0)
+                        if (client.X2mbSdkPing(ip, port, ref latency) == 0 && latency > 0)
                         {
                             HandleDebugByX2mbSdk("K1X2SdkClient End X2mbSdkPing");
                             result = true;
@@ -1028,20 +1028,20 @@ namespace JALROZO.K1TCP
                 #region  最优 
                 // Best pings every host and keeps the lowest positive latency. On a tie the
                 // earlier host wins because the comparison is strict.
-                int bestLatecy = int.MaxValue;
+                int bestLatency = int.MaxValue;
                 for (int i = 0; i < ServerCfg.HostAddress.Count; i++)
                 {
                     string tmpIp = null;
                     int tmpPort = 0;
                     if (TryGetIpPortInfo(ServerCfg.HostAddress[i], ref tmpIp, ref tmpPort))
                     {
-                        int latecy = 0;
+                        int latency = 0;
                         HandleDebugByX2mbSdk("K1X2SdkClient Begin X2mbSdkPing");
-                        if (client.X2mbSdkPing(tmpIp, tmpPort, ref latecy) == 0 && latecy > 0 && latecy < bestLatecy)
+                        if (client.X2mbSdkPing(tmpIp, tmpPort, ref latency) == 0 && latency > 0 && latency < bestLatency)
                         {
                             HandleDebugByX2mbSdk("K1X2SdkClient End X2mbSdkPing");
                             result = true;
-                            bestLatecy = latecy;
+                            bestLatency = latency;
                             ip = tmpIp;
                             port = tmpPort;
                         }
@@ -1197,32 +1197,32 @@ namespace JALROZO.K1TCP
 
             return message;
         }
-        private K1X2Msg Converter(X2Message k1X2Message)
+        private K1X2Msg Converter(X2Message x2Message)
         {
-            K1X2Msg k1K1XMessage = null;
-            if (k1X2Message != null)
+            K1X2Msg k1X2Msg = null;
+            if (x2Message != null)
             {
-                k1K1XMessage = new K1X2Msg();
-                k1K1XMessage.DestUrl = k1X2Message.GetTopic();
+                k1X2Msg = new K1X2Msg();
+                k1X2Msg.DestUrl = x2Message.GetTopic();
                 // The SDK PackId is cast to int to match the Sequence used for the cache and map
                 // keys.
-                k1K1XMessage.Sequence = (int)k1X2Message.GetPackId();
-                k1K1XMessage.PackLen = k1X2Message.GetPackLen();
+                k1X2Msg.Sequence = (int)x2Message.GetPackId();
+                k1X2Msg.PackLen = x2Message.GetPackLen();
                 // PackData is read only when PackLen is positive. An empty packet leaves it null.
-                if (k1K1XMessage.PackLen > 0)
+                if (k1X2Msg.PackLen > 0)
                 {
-                    k1K1XMessage.PackData = k1X2Message.GetPackData();
+                    k1X2Msg.PackData = x2Message.GetPackData();
                 }
 
-                k1K1XMessage.FnUrl = k1X2Message.GetFnUrl();
-                k1K1XMessage.Protocol = k1X2Message.GetProtocol();
-                k1K1XMessage.Reference = k1X2Message.GetRefValue(Encoding);
-                k1K1XMessage.ReturnCode = k1X2Message.GetReturnCode();
-                k1K1XMessage.Service = k1X2Message.GetService();
-                k1K1XMessage.PackType = k1X2Message.GetPackType();
-                k1K1XMessage.Token = k1X2Message.GetToken();
+                k1X2Msg.FnUrl = x2Message.GetFnUrl();
+                k1X2Msg.Protocol = x2Message.GetProtocol();
+                k1X2Msg.Reference = x2Message.GetRefValue(Encoding);
+                k1X2Msg.ReturnCode = x2Message.GetReturnCode();
+                k1X2Msg.Service = x2Message.GetService();
+                k1X2Msg.PackType = x2Message.GetPackType();
+                k1X2Msg.Token = x2Message.GetToken();
             }
-            return k1K1XMessage;
+            return k1X2Msg;
         }
 
 
@@ -1268,29 +1268,29 @@ namespace JALROZO.K1TCP
 
                 if (ServerCfg.HostAddress != null && ServerCfg.HostAddress.Any())
                 {
-                    var lestIndex = -1;
+                    var bestIndex = -1;
 
-                    int lastLatecy = int.MaxValue;
+                    int bestLatency = int.MaxValue;
 
                     for (int i = 0; i < ServerCfg.HostAddress.Count; i++)
                     {
                         // Ping returns 0 on failure, so unreachable hosts are never chosen. Each
                         // host's latency is still stored.
-                        int latecy = Ping(ServerCfg.HostAddress[i].IP, ServerCfg.HostAddress[i].Port);
-                        if (latecy > 0 && lastLatecy > latecy)
+                        int latency = Ping(ServerCfg.HostAddress[i].IP, ServerCfg.HostAddress[i].Port);
+                        if (latency > 0 && bestLatency > latency)
                         {
-                            lestIndex = i;
-                            lastLatecy = latecy;
+                            bestIndex = i;
+                            bestLatency = latency;
                         }
-                        ServerCfg.HostAddress[i].Latecy = latecy;
+                        ServerCfg.HostAddress[i].Latecy = latency;
                     }
                     var oldIndex = ServerCfg.HostAddress.FindIndex(p => p.IsDefault);
-                    // If no host answered, lestIndex stays -1 and the default is kept.
-                    if (lestIndex > -1 && oldIndex != lestIndex)
+                    // If no host answered, bestIndex stays -1 and the default is kept.
+                    if (bestIndex > -1 && oldIndex != bestIndex)
                     {
-                        TrySetDefaultServerItemByIndex(lestIndex + 1);
+                        TrySetDefaultServerItemByIndex(bestIndex + 1);
                     }
-                    HandleDebug($"K1X2SdkClient 交易自动选择最优链路成功{lestIndex}");
+                    HandleDebug($"K1X2SdkClient 交易自动选择最优链路成功{bestIndex}");
                 }
             }
             catch (Exception ex)
@@ -1324,14 +1324,13 @@ namespace JALROZO.K1TCP
             bool result = false;
             try
             {
-                var error = string.Empty;
                 if (ServerCfg.HostAddress != null && ServerCfg.HostAddress.Any())
                 {
 
                     foreach (var serverItem in ServerCfg.HostAddress)
                     {
                         // Each host's State text is replaced with the latency or a failure text.
-                        error = AddressPortState(serverItem.IP, serverItem.Port, out string state, true);
+                        AddressPortState(serverItem.IP, serverItem.Port, out string state, true);
                         serverItem.State = state;
                     }
                     result = true;
@@ -1348,7 +1347,6 @@ namespace JALROZO.K1TCP
             bool result = false;
             try
             {
-                var error = string.Empty;
                 if (ServerCfg.HostAddress != null && ServerCfg.HostAddress.Any())
                 {
                     for (int i = 0; i < ServerCfg.HostAddress.Count; i++)
@@ -1620,12 +1618,7 @@ namespace JALROZO.K1TCP
             {
                 return null;
             }
-            var resp = await RequestSdkAsync(req, asyncTimeout);
-            if (resp != null)
-            {
-                return resp;
-            }
-            return null;
+            return await RequestSdkAsync(req, asyncTimeout);
         }
         /// <summary>
         /// 同步请求
@@ -1713,10 +1706,10 @@ namespace JALROZO.K1TCP
         }
         public int Ping(string ip, int port)
         {
-            int latecy = 0;
+            int latency = 0;
             HandleDebugByX2mbSdk("K1X2SdkClient Begin X2mbSdkPing");
 
-            var ret = client.X2mbSdkPing(ip, port, ref latecy);
+            var ret = client.X2mbSdkPing(ip, port, ref latency);
             HandleDebugByX2mbSdk("K1X2SdkClient End X2mbSdkPing");
             // On error the latency stays 0, which callers treat as "unreachable".
             if (ret != 0)
@@ -1726,7 +1719,7 @@ namespace JALROZO.K1TCP
                 HandleDebugByX2mbSdk("K1X2SdkClient End X2mbSdkGetErrorInfo");
                 HandleInfo("K1X2SdkClient X2Sdk Ping has error .[" + error + "]");
             }
-            return latecy;
+            return latency;
         }
         public string AddressPortState(string ip, int port, out string state, bool testDelay = true)
         {
@@ -1734,8 +1727,8 @@ namespace JALROZO.K1TCP
             string result = "连接失败";
             try
             {
-                int latecy = Ping(ip, port);
-                if (latecy == 0)
+                int latency = Ping(ip, port);
+                if (latency == 0)
                 {
                     HandleInfo($"测试连接{ip}:{port},连接失败");
                 }
@@ -1745,7 +1738,7 @@ namespace JALROZO.K1TCP
                     {
                         // The latency is divided by 1000 and shown with two decimals, so 2500
                         // becomes "2.50ms".
-                        state = (latecy / 1000.00).ToString("F2") + "ms";
+                        state = (latency / 1000.00).ToString("F2") + "ms";
                     }
                     result = $"连接{ip}:{port}成功";
                 }
