@@ -79,7 +79,7 @@ namespace JALROZO.K1TCP
                 int hostNum = int.Parse(K1IniHelper.Read(ServerName, "ServerNum", "1", ServerCfg.ConfigFullPath));//配置HOST个数
                 int lastNum = int.Parse(K1IniHelper.Read(ServerName, "LastNum", "1", ServerCfg.ConfigFullPath));//上次可用编号
                 int optimalIndex = -1;
-                int minCapacity = int.MaxValue;
+                int minLatency = int.MaxValue;
                 ServerCfg.HostAddress = new List<ServerItem>();
                 for (int i = 0; i < hostNum; i++)
                 {
@@ -87,14 +87,14 @@ namespace JALROZO.K1TCP
                     int port = int.Parse(K1IniHelper.Read(ServerName, $"Port{i + 1}", "8000", ServerCfg.ConfigFullPath));//端口
                     // A latency of 0 or less marks an unreachable host and it is never chosen as
                     // optimal.
-                    int latecy = Ping(ip, port);
+                    int latency = Ping(ip, port);
 
-                    if (latecy > 0)
+                    if (latency > 0)
                     {
-                        if (minCapacity > latecy)
+                        if (minLatency > latency)
                         {
                             optimalIndex = i;
-                            minCapacity = latecy;
+                            minLatency = latency;
                         }
                     }
 
@@ -102,7 +102,7 @@ namespace JALROZO.K1TCP
                     {
                         IP = ip,
                         Port = port,
-                        Latecy = latecy
+                        Latecy = latency
                     };
                     if (i + 1 == lastNum)
                     {
@@ -110,7 +110,7 @@ namespace JALROZO.K1TCP
                     }
 
                     item.Index = i + 1;
-                    item.Latecy = latecy;
+                    item.Latecy = latency;
 
                     ServerCfg.HostAddress.Add(item);
                 }
@@ -207,8 +207,7 @@ namespace JALROZO.K1TCP
             var resp = await base.RequestAsync(msg, AsyncReqTimeout);
             if (resp != null && K1Util.PROTOCAL_K1_PB == resp.Protocal)
             {
-                var res = K1MarketResponse.K1BaseMsgToResponse(resp);
-                return res;
+                return K1MarketResponse.K1BaseMsgToResponse(resp);
             }
 
             return null;
@@ -297,9 +296,9 @@ namespace JALROZO.K1TCP
 
         public int Ping(string ip, int port)
         {
-            int capacity = 0;
+            int latency = 0;
             HandleDebugByX2mbSdk("K1X2MarketClient Begin X2mbSdkPing");
-            var ret = client.X2mbSdkPing(ip, port, ref capacity);
+            var ret = client.X2mbSdkPing(ip, port, ref latency);
             HandleDebugByX2mbSdk("K1X2MarketClient End X2mbSdkPing");
             if (ret != 0)
             {
@@ -308,8 +307,8 @@ namespace JALROZO.K1TCP
                 HandleDebugByX2mbSdk("K1X2MarketClient End X2mbSdkGetErrorInfo");
                 HandleInfo($"K1X2MarketClient X2Sdk Ping has error .[" + err + "]");
             }
-            // capacity stays 0 on failure, which SetOptimalConnection reads as unreachable.
-            return capacity;
+            // latency stays 0 on failure, which SetOptimalConnection reads as unreachable.
+            return latency;
         }
     }
 }

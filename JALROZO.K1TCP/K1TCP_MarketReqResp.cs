@@ -17,8 +17,7 @@ namespace JALROZO.K1TCP
 		public static K1MarketRequest K1BaseMsgToRequest(K1BaseMsg msg)
 		{
 			var jsonStr = UTF8Encoding.UTF8.GetString(msg.RawData);
-			K1MarketRequest req = Newtonsoft.Json.JsonConvert.DeserializeObject<K1MarketRequest>(jsonStr);
-			return req;
+			return Newtonsoft.Json.JsonConvert.DeserializeObject<K1MarketRequest>(jsonStr);
 		}
 
 		/// <summary>
@@ -62,8 +61,7 @@ namespace JALROZO.K1TCP
 		public static K1MarketResponse K1BaseMsgToResponse(K1BaseMsg msg)
 		{
 			var jsonStr = UTF8Encoding.UTF8.GetString(msg.RawData);
-			K1MarketResponse resp = Newtonsoft.Json.JsonConvert.DeserializeObject<K1MarketResponse>(jsonStr);
-			return resp;
+			return Newtonsoft.Json.JsonConvert.DeserializeObject<K1MarketResponse>(jsonStr);
 		}
 
 		/// <summary>
