@@ -207,8 +207,7 @@ namespace JALROZO.K1TCP
             var resp = await RequestAsync(data, AsyncReqTimeout);
             if (resp != null && K1Util.PROTOCAL_K1_X2 == resp.Protocal)
             {
-                var answer = K1X2Msg.K1BaseMsgToK1X2Msg(resp);
-                return answer;
+                return K1X2Msg.K1BaseMsgToK1X2Msg(resp);
             }
             return null;
         }
@@ -216,7 +215,7 @@ namespace JALROZO.K1TCP
         [Obsolete("建议使用RequestAsync代替")]
         public K1X2Msg RequestSync(K1X2Msg req)
         {
-            K1X2Msg resRtn = null;
+            K1X2Msg response = null;
             int seq = GenSequence();
             req.Sequence = seq;
             var waitEvent = new ManualResetEvent(false);
@@ -225,7 +224,7 @@ namespace JALROZO.K1TCP
             {
                 requestInvokeMap.Add(seq, new Tuple<K1X2Msg, X2AsyncCallback, object>(req, delegate (K1X2Msg res1, K1X2Msg req1, object obj1)
                 {
-                    resRtn = res1;
+                    response = res1;
                     waitEvent.Set();
                 }, null));
             }
@@ -245,17 +244,17 @@ namespace JALROZO.K1TCP
             }
             waitEvent.Dispose();
 
-            return resRtn;
+            return response;
         }
 
         [Obsolete("此方法存在性能问题，建议使用RequestAsync代替")]
-        public int RequestAsync(K1X2Msg req, X2AsyncCallback marketAsyncCB, object obj = null)
+        public int RequestAsync(K1X2Msg req, X2AsyncCallback x2AsyncCB, object obj = null)
         {
             int seq = GenSequence();
             req.Sequence = seq;
             lock (lockRequestInvokeMap)
             {
-                requestInvokeMap.Add(seq, new Tuple<K1X2Msg, X2AsyncCallback, object>(req, marketAsyncCB, obj));
+                requestInvokeMap.Add(seq, new Tuple<K1X2Msg, X2AsyncCallback, object>(req, x2AsyncCB, obj));
             }
             var data = K1X2Msg.K1X2MsgToK1BaseMsg(req);
             Send(data);
@@ -328,8 +327,8 @@ namespace JALROZO.K1TCP
             {
                 try
                 {
-                    int max = DequeueHandlingData();
-                    if (max <= 0)
+                    int count = DequeueHandlingData();
+                    if (count <= 0)
                     {
                         WaitHandling();
                         continue;
@@ -337,9 +336,9 @@ namespace JALROZO.K1TCP
 
                     if (null != OnSubGateway)
                     {
-                        // Only the first max slots belong to this batch. A listener's exception is
+                        // Only the first count slots belong to this batch. A listener's exception is
                         // logged, and the rest of the batch is still handed on.
-                        foreach (var tup in toHandlings.Take(max))
+                        foreach (var tup in toHandlings.Take(count))
                         {
                             try
                             {
