@@ -417,7 +417,7 @@ namespace JALROZO.K1TCP
                         if (!this.SwitchConnect())
                         {
                             if (!this.IsReConnectOutOfLimit)
-            {
+                            {
                                 var ex = K1SocketException.GenMaxReConnException();
                                 if (this.OnError != null)
                                 {
@@ -463,7 +463,7 @@ namespace JALROZO.K1TCP
         /// </summary>
         private bool SendHeartBeatPackageForTime()
         {
-            bool b = false;
+            bool answered = false;
             // Reset before sending so that only a packet received after this point can satisfy the
             // wait; up to MaxHeartbeatTime sends, each waiting HeartbeatWaitTime ms. Example: 3
             // tries of 2000 ms allow about 6 s before giving up.
@@ -473,11 +473,11 @@ namespace JALROZO.K1TCP
                 SendHeartBeatPackage();
                 if (this.ConnectRet.Wait(ServerCfg.HeartbeatWaitTime))
                 {
-                    b =  true;
+                    answered = true;
                     break;
                 }
             }
-            return b;
+            return answered;
         }
 
         /// <summary>
@@ -535,7 +535,7 @@ namespace JALROZO.K1TCP
         /// <returns></returns>
         private bool SocketConnect()
         {
-            bool b = false;
+            bool connected = false;
             try
             {
                 // Closes the socket of an earlier failed attempt, e.g. of the previous host that
@@ -546,14 +546,14 @@ namespace JALROZO.K1TCP
                 // heartbeat, otherwise the socket stays assigned but false is returned.
                 if (SendHeartBeatPackageForTime())
                 {
-                    b =  true;
+                    connected = true;
                 }
             }
             catch (SocketException ex)
             {
                 this.RaiseK1Exception(ex);
             }
-            return b;
+            return connected;
         }
 
         /// <summary>
@@ -743,10 +743,10 @@ namespace JALROZO.K1TCP
                 return false;
             }
             //大于1为不可用
-            bool part1 = Socket.Poll(1000, SelectMode.SelectRead); 
+            bool readable = Socket.Poll(1000, SelectMode.SelectRead); 
             //无数据可读取
-            bool part2 = (Socket.Available == 0);  
-            if ((part1 && part2) || !Socket.Connected)
+            bool noData = (Socket.Available == 0);  
+            if ((readable && noData) || !Socket.Connected)
             {
                 return false;
             }
@@ -771,12 +771,12 @@ namespace JALROZO.K1TCP
             }
 
             //大于1为不可用
-            bool part1 = Socket.Poll(1000, SelectMode.SelectRead);
+            bool readable = Socket.Poll(1000, SelectMode.SelectRead);
             //无数据可存取
-            bool part2 = (Socket.Available == 0);
+            bool noData = (Socket.Available == 0);
            
             //无数据可读取
-            if ((part1 && part2) || !Socket.Connected)
+            if ((readable && noData) || !Socket.Connected)
             {
                 return false;
             }
@@ -947,11 +947,11 @@ namespace JALROZO.K1TCP
             var errorCode = ex.ErrorCode;
             // Winsock codes: 10060 is a connection timeout and 10057 is a socket that is not
             // connected; other codes keep the message from the SocketException.
-            if (errorCode == 10060)
+            if (errorCode == (int)SocketError.TimedOut)
             {
                 k1Error.Message = $"{this.tcpClientName} 服务器没有响应，通讯连接超时";
             }
-            else if (errorCode == 10057)
+            else if (errorCode == (int)SocketError.NotConnected)
             {
                 k1Error.Message = $"{this.tcpClientName} 通讯连接已断开，请稍后重试";
             }
@@ -1041,19 +1041,19 @@ namespace JALROZO.K1TCP
             }
         }
 
-        protected void HandleDebugByResponse(K1X2Msg req)
+        protected void HandleDebugByResponse(K1X2Msg msg)
         {
             if (this.K1TcpDebug != null)
             {
-                this.HandleDebug($"K1X2Client Response K1X2Msg [PackType:{req.PackType} DestUrl:{req.DestUrl} PackId:{req.Sequence} PackLen:{req.PackLen} ReturnCode:{req.ReturnCode} Protocol:{req.Protocol} Service:{req.Service} FnUrl:{req.FnUrl} Token:*** Reference:{req.Reference}]");
+                this.HandleDebug($"K1X2Client Response K1X2Msg [PackType:{msg.PackType} DestUrl:{msg.DestUrl} PackId:{msg.Sequence} PackLen:{msg.PackLen} ReturnCode:{msg.ReturnCode} Protocol:{msg.Protocol} Service:{msg.Service} FnUrl:{msg.FnUrl} Token:*** Reference:{msg.Reference}]");
             }
         }
 
-        protected void HandleDebugByPush(K1X2Msg req)
+        protected void HandleDebugByPush(K1X2Msg msg)
         {
             if (this.K1TcpDebug != null)
             {
-                this.HandleDebug($"K1X2Client Push K1X2Msg [PackType:{req.PackType} DestUrl:{req.DestUrl} PackId:{req.Sequence} PackLen:{req.PackLen} ReturnCode:{req.ReturnCode} Protocol:{req.Protocol} Service:{req.Service} FnUrl:{req.FnUrl} Token:*** Reference:{req.Reference}]");
+                this.HandleDebug($"K1X2Client Push K1X2Msg [PackType:{msg.PackType} DestUrl:{msg.DestUrl} PackId:{msg.Sequence} PackLen:{msg.PackLen} ReturnCode:{msg.ReturnCode} Protocol:{msg.Protocol} Service:{msg.Service} FnUrl:{msg.FnUrl} Token:*** Reference:{msg.Reference}]");
             }
         }
 
@@ -1102,7 +1102,7 @@ namespace JALROZO.K1TCP
         /// <returns></returns>
         public bool TrySetEnableOptimal(bool enableOptimal)
         {
-            bool bRes = false;
+            bool result = false;
 
             try
             {
@@ -1112,14 +1112,14 @@ namespace JALROZO.K1TCP
                     // The key is per server name, for example "SERVER_EnableOptimal", stored under
                     // SYSTEM.
                     K1IniHelper.Write("SYSTEM", GetEnableOptimal(), $"{enableOptimal}", this.ServerCfg.ConfigFullPath);
-                    bRes = true;
+                    result = true;
                 }
             }
             catch (Exception ex)
             {
                 this.HandleError(ex);
             }
-            return bRes;
+            return result;
         }
     }
 }
