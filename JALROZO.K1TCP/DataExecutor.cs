@@ -53,11 +53,11 @@ namespace JALROZO.K1TCP
 
             // Background thread so the process can exit without stopping the loop; the loop itself
             // never ends.
-            var task = new Thread(Execute)
+            var thread = new Thread(Execute)
             {
                 IsBackground = true
             };
-            task.Start();
+            thread.Start();
             IsRunning = true;
         }
 

@@ -47,8 +47,7 @@ namespace JALROZO.K1TCP {
                 Padding = PaddingMode.PKCS7
             }) {
                 using (var transform = rm.CreateEncryptor(Key, iv)) {
-                    var bytes = transform.TransformFinalBlock(rawInput, 0, rawInput.Length);
-                    return bytes;
+                    return transform.TransformFinalBlock(rawInput, 0, rawInput.Length);
                 }
             }
         }
@@ -73,8 +72,7 @@ namespace JALROZO.K1TCP {
                 Padding = PaddingMode.PKCS7
             }) {
                 using (var transform = rm.CreateDecryptor(Key, iv)) {
-                    var bytes = transform.TransformFinalBlock(encryptedInput, 0, encryptedInput.Length);
-                    return bytes;
+                    return transform.TransformFinalBlock(encryptedInput, 0, encryptedInput.Length);
                 }
             }
         }

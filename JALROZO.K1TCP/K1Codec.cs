@@ -176,7 +176,7 @@ namespace JALROZO.K1TCP
             {
                 // Rewinds the whole 16-byte header so the frame can be parsed again once the rest
                 // of the body arrives.
-                br.BaseStream.Position -= 16;// HEAD_LEN;//重新读取
+                br.BaseStream.Position -= K1BaseMsg.HEAD_LEN;//重新读取
                 return null;
             }
 

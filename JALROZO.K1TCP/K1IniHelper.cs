@@ -22,7 +22,7 @@ namespace JALROZO.K1TCP
         /// <summary>
         /// One lock guards the cache and every file write.
         /// </summary>
-        private static object _obj = new object();
+        private static object _lock = new object();
 
         internal class INIFileInfo
         {//文件对应的一些信息
@@ -80,7 +80,7 @@ namespace JALROZO.K1TCP
                 throw new InvalidDataException($"{section}文件节点必须是有效值");
             }
 
-            lock (_obj)
+            lock (_lock)
             {
                 ReadFile(filePath);
 
@@ -116,7 +116,7 @@ namespace JALROZO.K1TCP
             {
                 throw new InvalidDataException($"{section}文件节点必须是有效值");
             }
-            lock (_obj)
+            lock (_lock)
             {
                 ReadFile(filePath);
                 string val;
@@ -190,7 +190,7 @@ namespace JALROZO.K1TCP
         {
             bool ret = false;
             string titleWord = "[" + section + "]";
-            bool IsSession = false;
+            bool IsSection = false;
             string line = string.Empty;
 
 
@@ -209,11 +209,11 @@ namespace JALROZO.K1TCP
                 }
 
                 //section 还没找到
-                if (!IsSession)
+                if (!IsSection)
                 {
                     if (!isEnd && list[i].StartsWith(titleWord))
                     {
-                        IsSession = true;
+                        IsSection = true;
 
                         line = key + matchString;
 
@@ -278,8 +278,8 @@ namespace JALROZO.K1TCP
                 using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
                     var content = string.Join(fileInfo.NewLine, fileInfo.Content.ToArray());
-                    var sByte = fileInfo.EncodingInfo.GetBytes(content);
-                    fs.Write(sByte, 0, sByte.Length);
+                    var bytes = fileInfo.EncodingInfo.GetBytes(content);
+                    fs.Write(bytes, 0, bytes.Length);
                 }
             }
             return ret;
@@ -295,7 +295,7 @@ namespace JALROZO.K1TCP
             string fileContent;
             var encoding = GetTextFileEncodingType(filePath, out fileContent);
             // An empty file is cached too, as one blank line, so that Write can add to it.
-            INIFileInfo fs = new INIFileInfo();
+            INIFileInfo fileInfo = new INIFileInfo();
 
             // Tries the platform newline first, then "\n"; the separator found is reused when
             // writing back. A file of a single line keeps that one line.
@@ -304,7 +304,7 @@ namespace JALROZO.K1TCP
             {
                 //换个换行符试试
                 splitList = fileContent.Split(new string[] { "\n" }, StringSplitOptions.None).ToList();
-                fs.NewLine = "\n";
+                fileInfo.NewLine = "\n";
             }
 
             for (int i = 0; i < splitList.Count; i++)
@@ -315,9 +315,9 @@ namespace JALROZO.K1TCP
             }
             if (splitList.Any())
             {
-                fs.Content = splitList;
-                fs.EncodingInfo = encoding;
-                fileDict.Add(filePath, fs);
+                fileInfo.Content = splitList;
+                fileInfo.EncodingInfo = encoding;
+                fileDict.Add(filePath, fileInfo);
             }
         }
 
